@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace Melrizo.Views;
+
+public partial class SaveSyncPrivacyDialogView : UserControl
+{
+    public SaveSyncPrivacyDialogView()
+    {
+        InitializeComponent();
+    }
+}

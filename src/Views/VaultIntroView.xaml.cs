@@ -1,0 +1,17 @@
+using System.Windows;
+using System.Windows.Controls;
+using Melrizo.Strings;
+
+namespace Melrizo.Views;
+
+/// <summary>
+/// The vault intro page.
+/// </summary>
+public partial class VaultIntroView : UserControl
+{
+    public VaultIntroView()
+    {
+        // The view holds no logic here; this only loads its markup.
+        InitializeComponent();
+    }
+}
