@@ -1512,7 +1512,7 @@ public partial class MainWindow : Window
         var profile = Motion.Profile;
         Motion.Animate(PageHost, OpacityProperty, 1, profile.PageMs, 0);
         Motion.Animate(PageShift, TranslateTransform.XProperty, 0, profile.PageMs,
-            profile.Page == PageTransition.Slide ? direction * 36 : 0);
+            profile.Page == PageTransition.SlideSideways ? direction * 36 : 0);
         Motion.Animate(PageShift, TranslateTransform.YProperty, 0, profile.PageMs,
             profile.Page == PageTransition.RiseAndFade ? 28 : 0);
     }

@@ -43,7 +43,7 @@ public sealed class PspWaves : Grid
         Color.FromRgb(181, 48, 58), // Dec
     ];
 
-    private readonly List<(Path path, TranslateTransform shift, Ribbon r)> _paths = new();
+    private readonly List<(System.Windows.Shapes.Path path, TranslateTransform shift, Ribbon r)> _paths = new();
     private readonly Canvas _canvas;
     private readonly Border _gradient;
 
@@ -100,7 +100,7 @@ public sealed class PspWaves : Grid
                 Color.FromArgb((byte)(r.Alpha / 4), 255, 255, 255), 0);
             brush.Freeze();
             var shift = new TranslateTransform();
-            var path = new Path
+            var path = new System.Windows.Shapes.Path
             {
                 Data = RibbonGeometry(r, width, height),
                 Fill = brush,

@@ -17,13 +17,13 @@ public static class FocusMotion
     /// not subscribe the handlers twice.
     /// </summary>
     public static readonly DependencyProperty EnabledProperty =
-        DependencyProperty.RegisterAttached(nameof(Enabled), typeof(bool), typeof(FocusMotion),
+        DependencyProperty.RegisterAttached("Enabled", typeof(bool), typeof(FocusMotion),
             new PropertyMetadata(false, OnEnabledChanged));
 
     /// <summary>The glow on the tile. Bind the halo to this rather than to keyboard focus, so a
     /// resting tile under the mouse lights too and the motion reads as one language.</summary>
     public static readonly DependencyProperty IsLitProperty =
-        DependencyProperty.RegisterAttached(nameof(IsLit), typeof(bool), typeof(FocusMotion), new PropertyMetadata(false));
+        DependencyProperty.RegisterAttached("IsLit", typeof(bool), typeof(FocusMotion), new PropertyMetadata(false));
 
     public static bool GetEnabled(DependencyObject d) => (bool)d.GetValue(EnabledProperty);
     public static void SetEnabled(DependencyObject d, bool value) => d.SetValue(EnabledProperty, value);

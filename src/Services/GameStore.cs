@@ -29,7 +29,7 @@ public sealed class GameStore
             // store games without a store id, since none of these can be launched.
             var kept = (file?.Games ?? new List<Game>())
                 .Where(g => !string.IsNullOrWhiteSpace(g.Title)
-                            && (g.Source == GameSource.Local
+                            && (g.Source == GameSource.Manual
                                 ? !string.IsNullOrWhiteSpace(g.ExecutablePath)
                                 : !string.IsNullOrWhiteSpace(g.SourceId)))
                 .ToList();

@@ -23,7 +23,7 @@ public static class GameUninstaller
     {
         // Checked before the store switch, so no store or folder search is made for an emulated
         // file.
-        if (game.Source == GameSource.Local && EmulatedPlatforms.IsEmulated(game))
+        if (game.Source == GameSource.Manual && EmulatedPlatforms.IsEmulated(game))
             return new UninstallResult(false, Loc.T("This game is a file played with an emulator. Delete its file yourself if you no longer want it, and remove it from Melrizo."));
         try
         {

@@ -22,7 +22,7 @@ public static class Motion
     public static bool Enabled => !ReduceMotion && SystemParameters.ClientAreaAnimation;
 
     /// <summary>The motion profile in use, set whenever the theme changes.</summary>
-    public static MotionProfile Profile { get; set; } = MotionProfile.For(AppTheme.Style.StyleName);
+    public static MotionProfile Profile { get; set; } = MotionProfile.For(UiThemes.Current);
 
     /// <summary>
     /// Animates a dependency property from its current value to a target value. The target is set

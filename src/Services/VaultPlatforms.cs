@@ -212,10 +212,10 @@ public static class VaultPlatforms
     public static VaultPlatform Of(Models.Game game)
     {
         // PC is the only library without a Platform tag.
-        if (game.Source != GameSource.Scummvm
+        if (game.Source != GameSource.Manual
             && string.IsNullOrEmpty(game.Platform))
             return Pc;
-        // Games from GameSource.Scummvm go through detection even without a Platform; anything
+        // Manually added games go through detection even without a Platform; anything
         // detection cannot place lands under PC.
         return EmulatedPlatforms.Detect(game) is { } p
             ? ByName(p.Name)

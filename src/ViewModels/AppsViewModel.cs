@@ -48,7 +48,7 @@ public sealed class AppsViewModel : ObservableObject
         _persist = persist;
 
         RefreshCommand = new RelayCommand(() => _ = LoadAsync(force: true));
-        AddAppCommand = new RelayCommand(() => _shell.ShowDialog(new AddEditAppViewModel(this, _files)));
+        AddAppCommand = new RelayCommand(() => _shell.ShowDialog(new AddEditAppViewModel(this, _files, null)));
     }
 
     /// <summary>True once a list exists AND holds nothing. Both sections empty.</summary>
@@ -147,7 +147,7 @@ public sealed class AppsViewModel : ObservableObject
             Apps.Add(new AppTileViewModel(
                 info.Name, info.Description, info.Glyph, icon,
                 new RelayCommand(() => Open(info)),
-                manageCommand: new RelayCommand(() => ShowManage(info))) { Cover = CoverOf(DetectedCoverPath(info)) });
+                manage: new RelayCommand(() => ShowManage(info))) { Cover = CoverOf(DetectedCoverPath(info)) });
 
         foreach (var mine in _settings.CustomApps)
         {
@@ -157,7 +157,7 @@ public sealed class AppsViewModel : ObservableObject
                 mine.Name, CustomApps.Describe(mine), CustomApps.GlyphOf(mine), icon,
                 new RelayCommand(() => Open(mine)),
                 custom: mine,
-                manageCommand: new RelayCommand(() => ShowManage(mine))) { Cover = CoverOf(mine.CoverPath) });
+                manage: new RelayCommand(() => ShowManage(mine))) { Cover = CoverOf(mine.CoverPath) });
         }
 
         OnPropertyChanged(nameof(IsEmpty));
@@ -219,7 +219,7 @@ public sealed class AppsViewModel : ObservableObject
     private ImageSource? CoverOf(string? path) => !string.IsNullOrEmpty(path) && _covers.TryGetValue(path, out var image) ? image : null;
 
     /// <summary>Decodes a cover at tile size.</summary>
-    private static ImageSource? LoadCover(string path) => ImageLoader.Load(path, decodeWidth: 480);
+    private static ImageSource? LoadCover(string path) => ImageLoader.Load(path, maxWidth: 480);
 
     /// <summary>Null when Melrizo can show <paramref name="path"/> as a cover, otherwise the reason why it can't.</summary>
     public static string? ValidateCover(string? path)
@@ -252,7 +252,7 @@ public sealed class AppsViewModel : ObservableObject
 
         // A small trial decode proves the file is a readable image without paying for a full-size
         // one.
-        return ImageLoader.Load(file, decodeWidth: 100) is null
+        return ImageLoader.Load(file, maxWidth: 100) is null
             ? Loc.T("That image couldn’t be read. Try a different file.")
             : null;
     }

@@ -20,7 +20,7 @@ public static class SaveSyncText
         return Loc.F("{0} at {1}", day, local.ToString("t", CultureInfo.CurrentCulture));
     }
 
-    public static string Size(SaveSync.SaveSnapshot snapshot)
+    public static string Size(Services.SaveSync.SaveSnapshot snapshot)
     {
         if (snapshot.IsEmpty) return Loc.T("Nothing saved on this PC");
         double bytes = snapshot.TotalBytes;

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Melrizo.Services;
-using Melrizo.Strings;
 using Melrizo.ViewModels;
 
 namespace Melrizo.Views;

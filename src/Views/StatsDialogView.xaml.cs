@@ -1,7 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Melrizo.Strings;
-using Melrizo.UserControls;
 
 namespace Melrizo.Views;
 

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Melrizo.Services;
-using Melrizo.Strings;
 
 namespace Melrizo.Views;
 

@@ -1,5 +1,4 @@
 using Melrizo.Core;
-using Melrizo.Services.Platforms;
 using Melrizo.ViewModels;
 using System.IO;
 using System.Threading;

@@ -1,4 +1,3 @@
-using Melrizo.Services.Platforms;
 
 namespace Melrizo.Services.Downloads;
 

@@ -86,8 +86,8 @@ public sealed class LudusaviManifest
 
     private static string? InstallFolderName(Game game)
     {
-        // Manifold games never take part in folder matching.
-        if (game.Source == GameSource.Manifold || string.IsNullOrWhiteSpace(game.InstallDirectory))
+        // Manually added games never take part in folder matching.
+        if (game.Source == GameSource.Manual || string.IsNullOrWhiteSpace(game.InstallDirectory))
         {
             return null;
         }

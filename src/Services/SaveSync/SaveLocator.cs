@@ -41,7 +41,7 @@ public sealed class SaveLocator
         string? gameDirectory = null;
         // A manually added game's install folder is never used, even when set. Its folder comes
         // only from the executable.
-        if (game.Source != GameSource.ManuallyAdded
+        if (game.Source != GameSource.Manual
             && !string.IsNullOrWhiteSpace(game.InstallDirectory)
             && Directory.Exists(game.InstallDirectory))
         {

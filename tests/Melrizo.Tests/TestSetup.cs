@@ -1,0 +1,30 @@
+using System.Runtime.CompilerServices;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Melrizo.Tests;
+
+/// <summary>
+/// Points the user's AppData folder (and so AppPaths) at a fresh temporary folder before any
+/// test runs, so no test touches the real one.
+/// </summary>
+internal static class TestSetup
+{
+    public static string Root { get; } = Path.Combine(Path.GetTempPath(), "melrizo-tests-" + Guid.NewGuid().ToString("N"));
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Directory.CreateDirectory(Root);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "appdata"));
+        Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Root, "appdata"));
+    }
+
+    /// <summary>A new empty folder under the test root.</summary>
+    public static string NewFolder()
+    {
+        var path = Path.Combine(Root, Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(path);
+        return path;
+    }
+}
