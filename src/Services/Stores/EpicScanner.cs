@@ -315,9 +315,9 @@ public static class EpicScanner
                 string? cover = StoreText.IsSafeId(ns) && StoreText.IsSafeId(catalogId)
                     ? epicCovers.GetValueOrDefault(ns + ":" + catalogId) : null;
                 games.Add(new DetectedGame(GameSource.Epic, appName!, StoreText.CleanTitle(displayName!), installDir,
-                    LocalPath: folderExe,
-                    ArgumentsOverride: null, WorkingDirOverride: null,
-                    UriOverride: launchUri, ArtworkUrl: cover));
+                    ExecutablePath: folderExe,
+                    Arguments: null, WorkingDirectory: null,
+                    LaunchUri: launchUri, ArtworkUrl: cover));
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or ArgumentException or NotSupportedException)
             { broken++; Log.Error("Skipped unreadable Epic manifest " + Path.GetFileName(manifest), ex); }

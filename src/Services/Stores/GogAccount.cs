@@ -196,7 +196,7 @@ public static class GogAccount
                 var title = Str(p, "title");
                 if (string.IsNullOrWhiteSpace(title)) return null;
                 return new DetectedGame(GameSource.Gog, id, StoreText.CleanTitle(title), "",
-                                        CoverUrl: await GetCoverAsync(id, ct));
+                                        ArtworkUrl: await GetCoverAsync(id, ct));
             }
             catch (Exception ex) when (ex is HttpRequestException or JsonException
                                        || ex is TaskCanceledException && !ct.IsCancellationRequested)

@@ -77,9 +77,9 @@ public static class GogScanner
 
                 // The install folder falls back to the executable's folder, then to "".
                 games.Add(new DetectedGame(GameSource.Gog, id!, StoreText.CleanTitle(name!), path ?? Path.GetDirectoryName(exe) ?? "",
-                    LocalPath: exe,
-                    ArgumentsOverride: launchParam,
-                    WorkingDirOverride: path));
+                    ExecutablePath: exe,
+                    Arguments: launchParam,
+                    WorkingDirectory: path));
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException)
@@ -142,9 +142,9 @@ public static class GogScanner
 
             // Without a name, the id is used as the title.
             return new DetectedGame(GameSource.Gog, id, StoreText.CleanTitle(string.IsNullOrWhiteSpace(name) ? id : name!), folder,
-                LocalPath: exe,
-                ArgumentsOverride: Str(task_, "arguments"),
-                WorkingDirOverride: workingFull);
+                ExecutablePath: exe,
+                Arguments: Str(task_, "arguments"),
+                WorkingDirectory: workingFull);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or ArgumentException)
         { Log.Error("Could not read a GOG game Melrizo installed", ex); return null; }

@@ -37,7 +37,7 @@ public static class SteamWebApi
         // A missing game_count means private. Having game_count with no games array is a public
         // profile that owns nothing.
         if (!json.RootElement.TryGetProperty("response", out var body) || !body.TryGetProperty("game_count", out _))
-            return new SteamOwnedResult([], ProfilePrivate: true);  // Steam's way of saying the profile's games are hidden
+            return new SteamOwnedResult([], ProfileHidden: true);  // Steam's way of saying the profile's games are hidden
 
         var games = new List<DetectedGame>();
         if (body.TryGetProperty("games", out var list) && list.ValueKind == JsonValueKind.Array)
@@ -56,6 +56,6 @@ public static class SteamWebApi
                 games.Add(new DetectedGame(GameSource.Steam, id, StoreText.CleanTitle(name), "", PlayMinutes: minutes));
             }
         }
-        return new SteamOwnedResult(games, ProfilePrivate: false);
+        return new SteamOwnedResult(games, ProfileHidden: false);
     }
 }

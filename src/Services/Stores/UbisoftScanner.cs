@@ -58,7 +58,7 @@ public static class UbisoftScanner
                     title = display?.GetValue("DisplayName") as string;
                 if (string.IsNullOrWhiteSpace(title)) title = Path.GetFileName(dir);
                 games.Add(new DetectedGame(GameSource.Ubisoft, id, StoreText.CleanTitle(title), dir,
-                    Target: $"uplay://launch/{id}/0"));
+                    LaunchUri: $"uplay://launch/{id}/0"));
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException)
