@@ -5,9 +5,10 @@ namespace Melrizo.Controls;
 
 /// <summary>
 /// Hosts the current page through its DataTemplate and keeps the views of the pages that
-/// <see cref="KeepPage"/> names alive, collapsed, while another page shows, so returning to one
-/// finds its pictures and scroll offset exactly as the player left them. Every other view is
-/// dropped when its page leaves.
+/// <see cref="KeepPage"/> names alive, out of the tree, while another page shows, so returning to
+/// one finds its pictures and scroll offset exactly as the player left them, while a kept page
+/// unloads and stops reacting to what it no longer shows. Every other view is dropped when its
+/// page leaves.
 /// </summary>
 public sealed class PageStack : Grid
 {
@@ -48,11 +49,11 @@ public sealed class PageStack : Grid
     {
         if (leaving != null && _views.TryGetValue(leaving, out var old))
         {
-            if (KeepPage?.Invoke(leaving) == true) old.Visibility = Visibility.Collapsed;
+            if (KeepPage?.Invoke(leaving) == true) Children.Remove(old);
             else Drop(leaving);
         }
         if (coming == null) return;
-        if (_views.TryGetValue(coming, out var kept)) kept.Visibility = Visibility.Visible;
+        if (_views.TryGetValue(coming, out var kept)) Children.Add(kept);
         else Host(coming);
     }
 
