@@ -1,5 +1,6 @@
 using Melrizo.Core;
 using Windows.Devices.Enumeration;
+using Windows.Devices.Radios;
 
 namespace Melrizo.Services;
 
