@@ -1,18 +1,15 @@
-using System.Globalization;
 using System.Windows.Media;
 
 namespace Melrizo.Core;
 
 /// <summary>Colour conversions for accents and generated cover art.</summary>
-public static class ColorMath
+public static partial class ColorMath
 {
     /// <summary>Accepts #RRGGBB or #RGB (the # optional), trimmed, in any case.</summary>
     public static bool TryParseHex(string? text, out Color color)
     {
         color = default;
-        var hex = (text ?? "").Trim().TrimStart('#');
-        if (hex.Length == 3) hex = string.Concat(hex.Select(c => new string(c, 2)));
-        if (hex.Length != 6 || !int.TryParse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int rgb)) return false;
+        if (!TryParseRgb(text, out int rgb)) return false;
         color = Color.FromRgb((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb);
         return true;
     }

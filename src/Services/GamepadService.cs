@@ -6,6 +6,8 @@ public enum ControllerFamily
     PlayStation,
     Switch,
     Keyboard,
+    /// <summary>A pad whose maker isn't known, or no stored family; last, so stored values keep theirs.</summary>
+    Unknown,
 }
 
 /// <summary>

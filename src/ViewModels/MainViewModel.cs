@@ -104,7 +104,7 @@ public sealed class MainViewModel : ObservableObject, IShell
         // A setup opened from elsewhere counts as offered, so the queued automatic one will not
         // show it again.
         Controller.SetupDialogFactory = () => { MarkSetupOffered(); return new SetupViewModel(Settings, new AccountsViewModel(Settings, Controller),
-            Controller, firstRun: true, () => _settings, () => Glyphs); };
+            Controller, full: true, () => _settings, () => Glyphs); };
         Home.Navigate = Navigate;
         GenreFinder = new Melrizo.Services.GenreScanner(catalog, Controller.Details, settings);
         GenreFinder.GenresChanged += () => { Home.RebuildCategories(); Library.OnGenresChanged(); };
@@ -677,11 +677,11 @@ public sealed class MainViewModel : ObservableObject, IShell
             if (now == SetupOffer.None) return;
             if (now == SetupOffer.Full)
                 ShowDialog(new SetupViewModel(Settings, new AccountsViewModel(Settings, Controller),
-                    Controller, firstRun: true, () => _settings, () => Glyphs));
+                    Controller, full: true, () => _settings, () => Glyphs));
             else
                 ShowDialog(new ImproveExperienceViewModel(_settings, () =>
                     ShowDialog(new SetupViewModel(Settings, new AccountsViewModel(Settings, Controller),
-                        Controller, firstRun: false, () => _settings, () => Glyphs))));
+                        Controller, full: false, () => _settings, () => Glyphs))));
         };
         if (!AppActivity.IsResting) _setupTimer.Start();
         // Parked for a resting app, like every timer here; AppActivity.Changed restarts it.

@@ -85,16 +85,16 @@ public sealed class VaultViewModel : ObservableObject, IDisposable
 
     private void SettingsChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(IAppSettings.Ps5ShowLogos))
+        if (e.PropertyName == nameof(SettingsViewModel.Ps5ShowLogos))
         {
             OnPropertyChanged(nameof(ShowGameLogos));
             RefreshLogo();
         }
-        else if (e.PropertyName == nameof(IAppSettings.ShowFavoritesOnHome))
+        else if (e.PropertyName == nameof(SettingsViewModel.ShowFavoritesOnHome))
         {
             Schedule();
         }
-        else if (e.PropertyName == nameof(IAppSettings.VaultFocusLayout))
+        else if (e.PropertyName == nameof(SettingsViewModel.VaultFocusLayout))
         {
             // The two layouts expose different filter sets, so a key picked in one may not exist
             // in the other.

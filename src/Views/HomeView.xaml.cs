@@ -384,7 +384,7 @@ namespace Melrizo.Views
         public double Offset { get; private set; }
 
         /// <summary>Slide the row to <paramref name="offset"/>, relative to the clip's current scroll.</summary>
-        public void To(double offset, int milliseconds, IEasingFunction easing = null)
+        public void To(double offset, int milliseconds = 0, IEasingFunction easing = null)
         {
             Offset = offset;
             double hOffset = _clip?.HorizontalOffset ?? 0;

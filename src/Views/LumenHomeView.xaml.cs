@@ -43,7 +43,7 @@ public partial class LumenHomeView : UserControl
             // The right-hand spacer can go no further than half the viewport into view, so the
             // last tile can reach the middle.
             var max = Math.Max(0, RowHost.ActualWidth - EndSpacer.ActualWidth - RowScroll.ActualWidth / 2);
-            _slide.To(Math.Clamp(_slide.Offset - e.Delta, 0, max), ms: 260, ease: Soft);
+            _slide.To(Math.Clamp(_slide.Offset - e.Delta, 0, max), 260, Soft);
         };
         HomeRow.BlockBringIntoView(RowHost);
 
@@ -205,15 +205,15 @@ public partial class LumenHomeView : UserControl
         {
             // Shrinking uses Soft and growing uses Settle.
             var previous = ScaleOf(_current);
-            Motion.Animate(previous, ScaleTransform.ScaleXProperty, 1, ms, ease: Soft);
-            Motion.Animate(previous, ScaleTransform.ScaleYProperty, 1, ms, ease: Soft);
+            Motion.Animate(previous, ScaleTransform.ScaleXProperty, 1, ms, easing: Soft);
+            Motion.Animate(previous, ScaleTransform.ScaleYProperty, 1, ms, easing: Soft);
         }
 
         _current = tile;
 
         var current = ScaleOf(tile);
-        Motion.Animate(current, ScaleTransform.ScaleXProperty, Grow, ms, ease: Settle);
-        Motion.Animate(current, ScaleTransform.ScaleYProperty, Grow, ms, ease: Settle);
+        Motion.Animate(current, ScaleTransform.ScaleXProperty, Grow, ms, easing: Settle);
+        Motion.Animate(current, ScaleTransform.ScaleYProperty, Grow, ms, easing: Settle);
         Place(animate);
     }
 
@@ -232,10 +232,10 @@ public partial class LumenHomeView : UserControl
         // The first placement must be exact and instant: animating it would
         // show the seam the halo exists to hide.
         int ms = animate && _haloPlaced ? 340 : 0;
-        Motion.Animate(HaloShift, TranslateTransform.XProperty, centerX - HaloPad, ms, ease: Settle);
+        Motion.Animate(HaloShift, TranslateTransform.XProperty, centerX - HaloPad, ms, easing: Settle);
         Motion.Animate(HaloShift, TranslateTransform.YProperty, centerY - HaloPad, 0);
-        Motion.Animate(HaloScale, ScaleTransform.ScaleXProperty, Grow, ms, ease: Settle);
-        Motion.Animate(HaloScale, ScaleTransform.ScaleYProperty, Grow, ms, ease: Settle);
+        Motion.Animate(HaloScale, ScaleTransform.ScaleXProperty, Grow, ms, easing: Settle);
+        Motion.Animate(HaloScale, ScaleTransform.ScaleYProperty, Grow, ms, easing: Settle);
         _haloPlaced = true;
 
         ScrollTo(centerX, animate);

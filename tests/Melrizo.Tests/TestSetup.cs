@@ -15,7 +15,8 @@ internal static class TestSetup
     [ModuleInitializer]
     internal static void Init()
     {
-        Directory.CreateDirectory(Root);
+        // ApplicationData reads as "" (a folder beside the test binaries) while it doesn't exist.
+        Directory.CreateDirectory(Path.Combine(Root, "appdata"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "appdata"));
         Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Root, "appdata"));
     }
