@@ -184,7 +184,7 @@ public sealed class SaveOfferViewModel : DialogViewModel
             // Once closed, no error is shown on a dialog that is gone.
             if (_cts.IsCancellationRequested) return;
             Error = ex.Message;
-            InputService.Pulse(error: true);
+            InputService.Pulse(strong: true);
         }
         finally
         {

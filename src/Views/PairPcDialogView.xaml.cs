@@ -9,7 +9,7 @@ public partial class PairPcDialogView : System.Windows.Controls.UserControl
     {
         InitializeComponent();
         // Property names come from nameof, so renaming them stays compiler-checked.
-        SaveSyncDialogFocus.Attach(this, nameof(PairPcDialogViewModel.Stage),
-            nameof(PairPcDialogViewModel.HasPeers));
+        SaveSyncDialogFocus.Attach(this, nameof(PairPcViewModel.Stage),
+            nameof(PairPcViewModel.HasPeers));
     }
 }

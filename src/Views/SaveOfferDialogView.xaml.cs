@@ -8,7 +8,7 @@ public partial class SaveOfferDialogView : UserControl
     {
         InitializeComponent();
         // Focus returns into the dialog when IsBusy or HasError changes.
-        SaveSyncDialogFocus.Attach(this, nameof(ViewModels.SaveOfferDialogViewModel.IsBusy),
-            nameof(ViewModels.SaveOfferDialogViewModel.HasError));
+        SaveSyncDialogFocus.Attach(this, nameof(ViewModels.SaveOfferViewModel.IsBusy),
+            nameof(ViewModels.SaveOfferViewModel.HasError));
     }
 }

@@ -5,8 +5,9 @@ using System.Runtime.CompilerServices;
 namespace Melrizo.Tests;
 
 /// <summary>
-/// Points the user's AppData folder (and so AppPaths) at a fresh temporary folder before any
-/// test runs, so no test touches the real one.
+/// Points the user's AppData folder (and so AppPaths) and the local application data (save sync's
+/// backups and staging) at a fresh temporary folder before any test runs, so no test touches the
+/// real ones.
 /// </summary>
 internal static class TestSetup
 {
@@ -18,6 +19,7 @@ internal static class TestSetup
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "appdata"));
         Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Root, "appdata"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "localappdata"));
     }
 
     /// <summary>A new empty folder under the test root.</summary>
