@@ -61,7 +61,7 @@ namespace Melrizo.Controls
             VaultPlatform profile = game.PlatformProfile;
             // Returns false without touching any state for PC, handheld, disabled motion or a
             // resting app. The caller must handle the case where nothing is shown.
-            if (profile.IsPc || profile.Console == VaultConsoleType.Handheld || !Motion.Enabled || AppActivity.IsResting) return false;
+            if (profile.IsPc || profile.IsHandheld || !Motion.Enabled || AppActivity.IsResting) return false;
             _game = game;
             _platform.Text = profile.Name;
             _platformLogo.Source = VaultLogos.Get(profile.Key);

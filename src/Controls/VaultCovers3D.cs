@@ -189,8 +189,8 @@ static class VaultMeshes
     public static System.Windows.Media.Brush Label(Melrizo.Services.VaultPlatform profile,
         System.Windows.Media.ImageSource? image, string title, System.Windows.Size size, bool customCover)
     {
-        bool disc = profile.Media is Melrizo.Services.VaultMediaKind.PrintedDisc or Melrizo.Services.VaultMediaKind.Cartridge
-            or Melrizo.Services.VaultMediaKind.UmdCase;
+        bool disc = profile.Media is Melrizo.Services.VaultMediaKind.Disc or Melrizo.Services.VaultMediaKind.Cartridge
+            or Melrizo.Services.VaultMediaKind.Umd;
         var full = new System.Windows.Rect(size);
         bool switchCard = profile.Media == Melrizo.Services.VaultMediaKind.SwitchCard;
         // For a 1000-high label the band is 175 on disc-type media, 200 on a Switch card and 135

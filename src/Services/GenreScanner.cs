@@ -93,7 +93,7 @@ public sealed class GenreScanner
                     }
                     catch (OperationCanceledException)
                     {
-                        result = new DetailsLookup(null, Cancelled: true, FromCache: false);
+                        result = new DetailsLookup(null, Failed: true, FromCache: false);
                     }
 
                     // Failed results are not stamped, so Needs keeps the game pending, and

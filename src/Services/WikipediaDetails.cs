@@ -41,7 +41,8 @@ internal static class WikipediaDetails
             // An article with no item is used as it is. One whose item is not a video game passes
             // on to the next language.
             if (item is null || facts.IsGame)
-                return new(description, facts.Developer, facts.Released, facts.Genres ?? [])
+                return new(description, facts.Developer, facts.Released, facts.Genres ?? [],
+                    Online: false, Local: false, Coop: false, SinglePlayer: false, Metacritic: null, MatchedByTitle: true)
                 {
                     Origin = "wikipedia",
                     HasModes = false,

@@ -111,6 +111,9 @@ public sealed partial class GameViewModel : ObservableObject
     /// </summary>
     public double DownloadProgress => _download ?? 0;
 
+    /// <summary>A download fraction is set, from its start until SetDownload(null).</summary>
+    public bool IsDownloading => _download is not null;
+
     public string DownloadPercentText =>
         _download is double fraction
             ? $"{(int)Math.Floor(fraction * 100)} %"

@@ -61,7 +61,7 @@ public sealed class MainViewModel : ObservableObject, IShell
         Controller = new GameController(catalog, launcher, files, this, settings, scanner, monitor, store);
         Home = new HomeViewModel(catalog, Controller, settings);
         Library = new LibraryViewModel(catalog, Controller, settings, () => store.Save(settings));
-        FavoritesLibrary = new LibraryViewModel(catalog, Controller, settings, () => store.Save(settings), favoritesOnly: true);
+        FavoritesLibrary = new LibraryViewModel(catalog, Controller, settings, () => store.Save(settings), favoritesPage: true);
         // Library skips games already shown on any Home row.
         Library.ShownElsewhere = g => Home.Installed.Contains(g) || Home.Favorites.Contains(g)
             || Home.Recent.Contains(g) || Home.Ps5Row.Contains(g) || Home.JumpBackInRow.Contains(g);

@@ -53,7 +53,7 @@ public sealed class VaultViewModel : ObservableObject, IDisposable
         _catalog = catalog;
         Library = library;
         _focusCollection = new VaultSection(MixedRow, Array.Empty<GameViewModel>(),
-            Loc.T(library?.IsFavoritesPage == true ? "Favorites" : "My collection"), isLead: true);
+            Loc.T(library?.IsFavoritesPage == true ? "Favorites" : "My collection")) { IsLead = true };
         OpenCommand = new RelayCommand(g => shell.Controller.Open(g as GameViewModel));
         PlayCommand = new RelayCommand(() => shell.Controller.Play(Selected));
         DetailsCommand = new RelayCommand(() => { if (Selected is { } g) shell.Controller.ShowDetails(g); });
@@ -318,8 +318,8 @@ public sealed class VaultViewModel : ObservableObject, IDisposable
             _focusCollection.Update(filtered);
             _focusFilters[0].Update(byPlatform.GetValueOrDefault("pc") ?? Array.Empty<GameViewModel>());
             _focusFilters[1].Update(filtered.Where(g => g.PlatformProfile.IsHandheld).ToArray());
-            // Shortcut media counts toward the disc filter along with both disc kinds.
-            _focusFilters[2].Update(filtered.Where(g => g.PlatformProfile.Media is VaultMediaKind.PhysicalDisc or VaultMediaKind.RawDisc or VaultMediaKind.Shortcut).ToArray());
+            // Both disc kinds count toward the disc filter.
+            _focusFilters[2].Update(filtered.Where(g => g.PlatformProfile.Media is VaultMediaKind.Disc or VaultMediaKind.MiniDisc).ToArray());
         }
         if (IsHome)
         {
