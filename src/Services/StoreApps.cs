@@ -177,9 +177,9 @@ public static class StoreApps
         }
         catch (Win32Exception ex) when (ex.NativeErrorCode == 1223)   // the player can decline Windows’ own elevation prompt
         {
-            // No message is given for a declined prompt. WasDeclined tells it apart from a real
+            // No message is given for a declined prompt. Cancelled tells it apart from a real
             // failure.
-            return new LaunchResult(false, null, WasDeclined: true);
+            return new LaunchResult(false, null, Cancelled: true);
         }
         catch (Exception ex) when (ex is Win32Exception or InvalidOperationException or IOException)
         {

@@ -875,7 +875,10 @@ public sealed class GameController
             // read and written.
             var session = await Application.Current.Dispatcher
                 .InvokeAsync(() => GogSessionAsync(cts.Token)).Task.Unwrap();
-            var items = await GogAccount.GetOwnedGamesAsync(session, cts.Token);
+            // GOG ids the library already has are not looked up again.
+            var known = _catalog.Games.Where(g => g.Game.Source == GameSource.Gog && g.Game.SourceId is not null)
+                .Select(g => g.Game.SourceId).ToHashSet(StringComparer.Ordinal);
+            var items = await GogAccount.GetOwnedGamesAsync(session, known, cts.Token);
             var found = GogStoreDetector.ToDetected(items);
             // The catalog is also updated on the UI thread.
             var (added, games) = await Application.Current.Dispatcher.InvokeAsync(

@@ -81,7 +81,7 @@ public sealed class LibraryViewModel : ObservableObject
         });
         AddGameCommand = new RelayCommand(() => _controller.ShowAddGame());
         AccountsCommand = new RelayCommand(() => _controller.ShowAccounts());
-        ScanCommand = new RelayCommand(() => _controller.ScanStoresAsync(interactive: true));
+        ScanCommand = new RelayCommand(() => _controller.ScanStoresAsync(userInitiated: true));
         RefreshCommand = new RelayCommand(() => _controller.RefreshLibraryAsync());
         ClearFiltersCommand = new RelayCommand(() =>
         {

@@ -94,7 +94,7 @@ public sealed class SettingsViewModel : ObservableObject
             _notify(Loc.T("Looking for missing artwork…"));
             _ = _catalog.FetchMissingArtworkAsync(manual: true);
         });
-        ScanCommand = new RelayCommand(() => _ = _controller.ScanStoresAsync(manual: true));
+        ScanCommand = new RelayCommand(() => _ = _controller.ScanStoresAsync(userInitiated: true));
         ShowAccountsCommand = new RelayCommand(_controller.ShowAccounts);
         ShowSetupCommand = new RelayCommand(_controller.ShowSetup);
         RestoreRemovedCommand = new RelayCommand(() =>
@@ -106,7 +106,7 @@ public sealed class SettingsViewModel : ObservableObject
                 return;
             }
             _notify(Loc.Count(restored, "{0} removed game will be added back by the scan.", "{0} removed games will be added back by the scan."));
-            _ = _controller.ScanStoresAsync(manual: false);
+            _ = _controller.ScanStoresAsync(userInitiated: false);
         });
         SaveSteamFolderCommand = new RelayCommand(SaveSteamFolder);
         SaveSteamKeyCommand = new RelayCommand(SaveSteamKey);
@@ -876,7 +876,7 @@ public sealed class SettingsViewModel : ObservableObject
         OnPropertyChanged(nameof(SteamStatus));
         if (Persist())
             _notify(folder.Length == 0 ? Loc.T("Melrizo will auto-detect Steam.") : Loc.T("Steam folder saved. Scanning…"));
-        if (folder.Length > 0) _ = _controller.ScanStoresAsync(manual: false);
+        if (folder.Length > 0) _ = _controller.ScanStoresAsync(userInitiated: false);
     }
 
     private bool TryProtect(string plain, out string protectedValue)

@@ -198,7 +198,7 @@ public static class EpicScanner
     }
 
     /// <summary>Epic categories that mark a record as something other than a game.</summary>
-    private static readonly string[] NotGameCategories = ["engines", "plugins", "addons", "digitalextras"];
+    internal static readonly string[] NotGameCategories = ["engines", "plugins", "addons", "digitalextras"];
 
     public static IReadOnlyList<DetectedGame> ScanInstalled()
     {

@@ -146,4 +146,46 @@ public sealed class StoreScanService
         // Messages keep the order the stores were scanned in and are each passed through Loc.T.
         return new ScanResult(all, available, messages.Select(Loc.T).ToList());
     }
+
+    /// <summary>
+    /// Every game the Steam account owns, and how many of the games Steam has installed here are
+    /// among them. Problem is set when the list couldn't be had (or linked nothing); it is already
+    /// translated, and a composite format whose {0} takes the caller's note. Network failures are
+    /// left to the caller.
+    /// </summary>
+    public async Task<SteamOwnedSync> SyncOwnedAsync(AppSettings settings, CancellationToken ct)
+    {
+        var steam = SteamLocator.FindSteamPath(settings.SteamPath);
+        var installed = steam is null ? [] : SteamScanner.ScanInstalled(steam);
+        SteamOwnedSync Problem(string message) =>
+            new([], 0, installed.Count, Loc.T(message).Replace("{", "{{").Replace("}", "}}"));
+
+        var account = SteamLocator.FindAccount(steam, string.IsNullOrWhiteSpace(settings.SteamId) ? null : settings.SteamId, out _);
+        if (account is null)
+            return Problem("Melrizo couldn’t find your Steam account on this PC. Open Steam and sign in, or enter your SteamID in Settings > Game libraries.");
+        var key = SecretProtector.TryUnprotect(settings.SteamApiKeyProtected);
+        if (string.IsNullOrWhiteSpace(key))
+            return Problem("Add your Steam Web API key in Settings first.");
+
+        SteamOwnedResult owned;
+        try { owned = await SteamWebApi.GetOwnedGamesAsync(key, account.SteamId, ct); }
+        catch (HttpRequestException ex) when (ex.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)
+        {
+            return Problem("Steam rejected the API key. Check that it’s correct.");
+        }
+        if (owned.ProfileHidden || owned.Games.Count == 0)
+            return Problem("Steam returned no games. Set “Game details” to Public in Steam’s privacy settings, then try again.");
+
+        var ownedIds = owned.Games.Select(g => g.SourceId).ToHashSet(StringComparer.Ordinal);
+        var linked = installed.Count(g => ownedIds.Contains(g.SourceId));
+        Log.Info($"Steam library: {owned.Games.Count} owned, {linked} of {installed.Count} installed games among them");
+        // Installed games Steam doesn't list for the account (shared from family, say) are linked later; the note says so.
+        return new SteamOwnedSync(owned.Games, linked, installed.Count, linked == 0 && installed.Count > 0 ? "{0}" : null);
+    }
 }
+
+/// <summary>
+/// What a Steam library sync found: the owned games, and how many of the InstalledTotal games
+/// installed here are among them.
+/// </summary>
+public sealed record SteamOwnedSync(IReadOnlyList<DetectedGame> Games, int LinkedInstalled, int InstalledTotal, string? Problem);
