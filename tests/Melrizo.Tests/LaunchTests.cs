@@ -110,10 +110,9 @@ public class LaunchTests
         var changes = new BlockingCollection<string?>();
         monitor.RunningGameChanged += id => changes.Add(id);
         monitor.UpdateGames([other, game]);
-        monitor.Start();
 
         using var process = Process.Start(program, "60");
-        monitor.RequestFastScan();
+        monitor.Start();
         Assert.True(changes.TryTake(out var running, TimeSpan.FromSeconds(15)));
         Assert.Equal(game.Id, running);
 

@@ -71,11 +71,11 @@ public static class EpicAccount
     /// A new session from the stored, protected refresh token. A token that can't be unprotected
     /// (none stored, another Windows user) reads as a refused sign-in.
     /// </summary>
-    public static Task<EpicSession> RenewAsync(string refreshTokenProtected, CancellationToken ct)
+    public static async Task<EpicSession> RenewAsync(string refreshTokenProtected, CancellationToken ct)
     {
         var refreshToken = SecretProtector.TryUnprotect(refreshTokenProtected)
             ?? throw new HttpRequestException("Not linked", null, HttpStatusCode.Unauthorized);
-        return RequestTokenAsync(new() { ["grant_type"] = "refresh_token", ["refresh_token"] = refreshToken, ["token_type"] = "eg1" }, ct);
+        return await RequestTokenAsync(new() { ["grant_type"] = "refresh_token", ["refresh_token"] = refreshToken, ["token_type"] = "eg1" }, ct);
     }
 
     private static async Task<EpicSession> RequestTokenAsync(Dictionary<string, string> form, CancellationToken ct)
