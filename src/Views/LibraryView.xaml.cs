@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
+using Melrizo.Controls;
 using Melrizo.Services;
 using Melrizo.ViewModels;
 
