@@ -621,7 +621,7 @@ public sealed class SettingsViewModel : ObservableObject
 
     public ICommand ToggleFullscreenCommand { get; }
     public ICommand ExitCommand { get; }
-    public string FullscreenButtonText => _window.IsFullscreen ? Loc.T("") : Loc.T("");
+    public string FullscreenButtonText => _window.IsFullscreen ? Loc.T("Exit fullscreen") : Loc.T("Enter fullscreen");
     public string DataPath => AppPaths.DataDirectory;
     public string VersionText => AppVersion.Display;
 
