@@ -179,7 +179,7 @@ public sealed class XmbView : UserControl, IDirectionalNavigation
             () => _home?.ScanCommand.Execute(null)));
         settingsItems.Add(new Item(Loc.T("Add a game"), Loc.T("Add any game by its .exe or shortcut"), "\uE710", null,
             () => _home?.AddGameCommand.Execute(null)));
-        settingsItems.Add(new Item(Loc.T(""), Loc.T("Turn fullscreen on or off"), "\uE740", null,
+        settingsItems.Add(new Item(Loc.T("Fullscreen"), Loc.T("Turn fullscreen on or off"), "\uE740", null,
             () => _main?.Settings.ToggleFullscreenCommand.Execute(null)));
         settingsItems.Add(new Item(Loc.T("Your stats"), Loc.T("Play time and your library in numbers"), "\uE9D2", null,
             () => _main?.Controller.ShowStats()));
