@@ -1,19 +1,43 @@
 using System.Runtime.InteropServices;
 using System.Windows;
+using System.Windows.Media;
 using System.Windows.Threading;
 using Melrizo.Core;
+using Melrizo.Models;
+using Melrizo.Services;
+using Melrizo.Services.Stores;
+using Melrizo.ViewModels;
 
 namespace Melrizo;
 
-/// <summary>The start: builds the program's parts in order and saves what must survive on exit.</summary>
+/// <summary>
+/// The start: builds the program's parts in the order they need each other, and on exit books
+/// the running game's last minutes and writes the library and settings.
+/// </summary>
 public partial class App : Application
 {
+    private const string InstanceName = "Melrizo.SingleInstance";
+    // Set by a second start so the first one comes to the front; the second then exits.
+    private const string WakeName = "Melrizo.BringToFront";
+
     /// <summary>The primary display's refresh rate in Hz, read at start (60 when unknown).</summary>
     public static int RefreshRate { get; private set; } = 60;
+
+    private Mutex? _instance;
+    private EventWaitHandle? _wake;
+    private readonly SettingsService _settingsService = new();
+    private AppSettings? _settings;
+    private GameCatalog? _catalog;
+    private MainViewModel? _vm;
+    private MainWindow? _window;
+    private System.Windows.Forms.NotifyIcon? _tray;
+    private bool _exitConfirmed;
 
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        if (!ClaimSingleInstance()) { Shutdown(); return; }
+
         Directory.CreateDirectory(AppPaths.DataDirectory);
         DispatcherUnhandledException += OnDispatcherUnhandledException;
         AppDomain.CurrentDomain.UnhandledException += (_, args) =>
@@ -24,9 +48,115 @@ public partial class App : Application
             args.SetObserved();
         };
         Log.Info($"{AppVersion.Display} starting");
+
+        var settings = _settings = _settingsService.Load();
+        Loc.Init(settings.Language);
+
+        // Settings: "Restart Melrizo to apply this change."
+        if (settings.ForceSoftwareRendering) System.Windows.Media.RenderOptions.ProcessRenderMode = System.Windows.Interop.RenderMode.SoftwareOnly;
         RefreshRate = ReadRefreshRate();
-        // Until MainWindow is in the build the start has nothing to show, so it ends here.
-        Shutdown();
+
+        Motion.ReduceMotion = settings.ReduceMotion;
+        // Apply also sets Motion.Profile from the theme.
+        UiThemes.Apply(UiThemes.Migrate(settings.Theme), settings.ActiveBackground);
+        var theme = new ThemeService();
+        theme.Apply(settings.PrimaryColor, settings.SecondaryColor);
+        UiSizing.Set(settings.UiScalePercent, settings.ActiveCoverScalePercent);
+        Resources["LumenChromeVisibility"] = settings.CleanLook ? Visibility.Collapsed : Visibility.Visible;
+        Resources["ScrollBarOpacity"] = 1.0;
+        Resources["ScrollBarHit"] = true;
+
+        var device = DeviceProfile.Detect();
+        var window = _window = new MainWindow();
+        var windowService = new WindowService(window);
+        var catalog = _catalog = new GameCatalog(settings, new GameStore(), new ArtworkService(settings),
+            () => _settingsService.Save(settings));
+        var vm = _vm = new MainViewModel(catalog, new GameLauncher(), new FileDialogService(), new StoreScanService(),
+            new RunningGameMonitor(), settings, _settingsService, theme, windowService, device);
+
+        // "Minimize to tray" is offered while save sync keeps running in the background; the icon
+        // stays next to the clock for as long as that is on.
+        vm.Controller.CanMinimizeToTray = () => KeepsSyncing(settings);
+        vm.Controller.MinimizeToTray = () => { UpdateTray(); window.Hide(); };
+        vm.Settings.SaveSync.BackgroundChanged += (_, _) => UpdateTray();
+        // Closing the window asks first, then always closes Melrizo; exits through the power menu
+        // or an update shut the application down without asking.
+        window.Closing += (_, args) =>
+        {
+            if (_exitConfirmed) return;
+            args.Cancel = true;
+            vm.Controller.ShowExitConfirm(() => { _exitConfirmed = true; Shutdown(); });
+        };
+        MainWindow = window;
+
+        window.Attach(vm, windowService);
+        windowService.SetFullscreen(settings.StartFullscreen);
+        UpdateTray();
+        // Started by Windows at sign-in with background syncing on: it starts in the tray.
+        if (e.Args.Contains(StartupRegistration.StartupArgument) && KeepsSyncing(settings))
+        {
+            window.ShowActivated = false;
+            window.WindowState = WindowState.Minimized;
+            window.Loaded += (_, _) => window.Hide();
+        }
+        window.Show();
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        if (_vm is not null && _settings is not null)
+        {
+            _vm.Controller.CommitPlaytime(final: true);
+            _catalog?.FlushNow();
+            _settingsService.Save(_settings);
+            Log.Info("Melrizo closed");
+        }
+        _tray?.Dispose();
+        _wake?.Dispose();
+        _instance?.Dispose();
+        base.OnExit(e);
+    }
+
+    private static bool KeepsSyncing(AppSettings settings) => settings.SaveSyncEnabled && settings.SaveSyncBackground;
+
+    /// <summary>
+    /// The first start owns the instance and waits for a second one's call; a second start wakes
+    /// the first, which comes to the front, and then ends.
+    /// </summary>
+    private bool ClaimSingleInstance()
+    {
+        _instance = new Mutex(true, InstanceName, out bool first);
+        _wake = new EventWaitHandle(false, EventResetMode.AutoReset, WakeName);
+        if (!first)
+        {
+            _wake.Set();
+            return false;
+        }
+        var wake = _wake;
+        new Thread(() =>
+        {
+            while (wake.WaitOne())
+                Dispatcher.BeginInvoke(() => _window?.BringToFront());
+        }) { IsBackground = true, Name = "Second start" }.Start();
+        return true;
+    }
+
+    private void UpdateTray()
+    {
+        if (_settings is null || !KeepsSyncing(_settings))
+        {
+            _tray?.Dispose();
+            _tray = null;
+            return;
+        }
+        if (_tray is not null) return;
+        _tray = new System.Windows.Forms.NotifyIcon
+        {
+            Icon = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!) ?? System.Drawing.SystemIcons.Application,
+            Text = "Melrizo",
+            Visible = true,
+        };
+        _tray.MouseClick += (_, _) => _window?.BringToFront();
     }
 
     private static void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
