@@ -30,6 +30,7 @@ public sealed class GameActionsViewModel : DialogViewModel
         DetailsCommand = Run(() => controller.ShowDetails(game));
         EditCommand = Run(() => controller.ShowEdit(game));
         ArtworkCommand = Run(() => controller.ChooseArtwork(game));
+        WrongArtworkCommand = Run(() => controller.WrongArtwork(game));
         CollectionsCommand = Run(() => controller.ShowCollections(game));
         FolderCommand = Run(() => controller.OpenFolder(game));
         RemoveCommand = Run(() => controller.ConfirmRemove(game));
@@ -88,6 +89,7 @@ public sealed class GameActionsViewModel : DialogViewModel
     public ICommand DetailsCommand { get; }
     public ICommand EditCommand { get; }
     public ICommand ArtworkCommand { get; }
+    public ICommand WrongArtworkCommand { get; }
     public string ArtworkText => Services.Loc.T("Choose artwork…");
     public ICommand CollectionsCommand { get; }
     public ICommand FolderCommand { get; }
