@@ -34,6 +34,8 @@ public sealed class SaveSyncService
     private string? _watcherKey;
     private volatile string? _runningKey;
     private int _pairing;
+    /// <summary>The ids on the network when <see cref="Changed"/> last told of them.</summary>
+    private string _onlineIds = "";
 
     public SaveSyncService(AppSettings settings)
     {
@@ -101,6 +103,7 @@ public sealed class SaveSyncService
         }
         var cts = new CancellationTokenSource();
         (_listener, _discovery, _cts) = (listener, discovery, cts);
+        _onlineIds = "";
         IsRunning = true;
         _ = AcceptLoopAsync(listener, cts.Token);
         _ = _manifest.RefreshAsync(_library, cts.Token);
@@ -580,7 +583,9 @@ public sealed class SaveSyncService
         // Written at most every few minutes; the discovery hears each PC every few seconds.
         if (_state.Use(s => s.Pcs.Any(p => seen.Contains(p.Id) && !(now - p.LastSeenUtc < TimeSpan.FromMinutes(5)))))
             _state.Change(s => s.Pcs.Where(p => seen.Contains(p.Id)).ToList().ForEach(p => p.LastSeenUtc = now));
-        RaiseChanged();
+        // The discovery reports every announcement; the panels rebuild their rows only when who is there changed.
+        var ids = string.Join(",", seen.Order(StringComparer.Ordinal));
+        if (Interlocked.Exchange(ref _onlineIds, ids) != ids) RaiseChanged();
     }
 
     private static async Task<SyncChannel> ConnectAsync(LanPeer peer, CancellationToken ct)
