@@ -133,7 +133,8 @@ public sealed class SaveSyncService
     {
         _library = games.ToList();
         if (_cts is not { } cts) return;
-        _ = _manifest.HasIndex ? _manifest.ReloadForAsync(_library, cts.Token) : _manifest.RefreshAsync(_library, cts.Token);
+        // Without the network unless the list is missing or a week old.
+        _ = _manifest.RefreshAsync(_library, cts.Token);
     }
 
     /// <summary>Hashes the selected game's saves ahead of time, so the check before launch is quick.</summary>
