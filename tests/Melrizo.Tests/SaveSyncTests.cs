@@ -174,6 +174,7 @@ public class SaveSyncSessionTests
         const string key = "title:swaptest";
 
         Assert.Throws<SaveSyncException>(() => SaveFiles.Place(key, game.Title, "x", [incoming[0] with { Path = "<game>/c.sav" }], patterns, context));
+        Assert.Null(SaveFiles.TargetsOf(["<game>/a.sav/x.dll."], patterns, context));
         // b.sav can't be written while a folder stands in its place: a.sav, already replaced, is put back.
         Directory.CreateDirectory(b);
         var failed = Assert.Throws<SaveSyncException>(() => SaveFiles.Place(key, game.Title, "x", incoming, patterns, context));

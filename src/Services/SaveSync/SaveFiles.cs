@@ -31,7 +31,9 @@ internal static class SaveFiles
         foreach (var path in paths)
         {
             var target = SavePaths.Expand(path, context);
-            if (target is null || !SavePaths.IsWritableSaveFile(target) || !matchers.Any(m => m.Covers(target))) return null;
+            // Windows drops a trailing dot or space from a name, so "x.dll." would be written as x.dll past the check.
+            if (target is null || target.EndsWith('.') || target.EndsWith(' ')
+                || !SavePaths.IsWritableSaveFile(target) || !matchers.Any(m => m.Covers(target))) return null;
             targets.Add(target);
         }
         return targets;
