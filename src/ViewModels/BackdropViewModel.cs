@@ -15,7 +15,6 @@ public sealed class BackdropViewModel : ObservableObject
     private readonly AppSettings _settings;
     private GameViewModel? _game;
     private ImageSource? _image;
-    private double _dim;
     private int _generation;
     // The game EnsureHero already ran for, so a game without a hero isn't fetched on every refresh.
     private GameViewModel? _heroTried;
@@ -26,7 +25,6 @@ public sealed class BackdropViewModel : ObservableObject
     public BackdropViewModel(AppSettings settings)
     {
         _settings = settings;
-        _dim = DimOf(settings.BackgroundDim);
     }
 
     /// <summary>Loads (or fetches) a game's hero image into GameViewModel.HeroImage.</summary>
@@ -36,15 +34,15 @@ public sealed class BackdropViewModel : ObservableObject
     public ImageSource? Image
     {
         get => _image;
-        private set => SetProperty(ref _image, value);
+        // Raised on every refresh too, so a new Dimming setting shows on the same picture.
+        private set { SetProperty(ref _image, value); OnPropertyChanged(nameof(Dim)); }
     }
 
-    /// <summary>Opacity of the black veil over the picture, from the Dimming setting.</summary>
-    public double Dim
-    {
-        get => _dim;
-        private set => SetProperty(ref _dim, value);
-    }
+    /// <summary>
+    /// Opacity of the black veil over the picture, from the Dimming setting. Without a picture
+    /// there is no veil, so a theme's plain page (Hybrid's light one) keeps its colour.
+    /// </summary>
+    public double Dim => _image is null ? 0 : DimOf(_settings.BackgroundDim);
 
     public void SetGame(GameViewModel game)
     {
@@ -58,7 +56,6 @@ public sealed class BackdropViewModel : ObservableObject
         int generation = ++_generation;
         if (delayMs > 0) await Task.Delay(delayMs);
         if (generation != _generation) return;
-        Dim = DimOf(_settings.BackgroundDim);
         ImageSource? image;
         try
         {
