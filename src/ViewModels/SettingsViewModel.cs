@@ -417,7 +417,7 @@ public sealed class SettingsViewModel : ObservableObject
         "Midnight" => Loc.T("A deep blue-black, without art."),
         "Light" => Loc.T("Light gray page with white round buttons and dark text."),
         "Dark" => Loc.T("Charcoal page with dark round buttons and white text."),
-        _ when AppSettings.PspWaveColors.Contains(_settings.ActiveBackground) =>
+        _ when UiThemes.Current == "Waves" && AppSettings.PspWaveColors.Contains(_settings.ActiveBackground) =>
             Loc.F("Waves in {0}.", Loc.T(_settings.ActiveBackground).ToLowerInvariant()),
         "Aurora" => Loc.T("A soft glow in your accent colors."),
         "Game art" => Loc.T("The artwork of the game you’ve selected, blurred. Needs “Download covers automatically” to find new art."),
