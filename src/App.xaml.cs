@@ -62,9 +62,8 @@ public partial class App : Application
         var theme = new ThemeService();
         theme.Apply(settings.PrimaryColor, settings.SecondaryColor);
         UiSizing.Set(settings.UiScalePercent, settings.ActiveCoverScalePercent);
+        // The scroll bars' first look (ScrollBarOpacity, ScrollBarHit) is in Themes/Base.xaml.
         Resources["LumenChromeVisibility"] = settings.CleanLook ? Visibility.Collapsed : Visibility.Visible;
-        Resources["ScrollBarOpacity"] = 1.0;
-        Resources["ScrollBarHit"] = true;
 
         var device = DeviceProfile.Detect();
         var window = _window = new MainWindow();
