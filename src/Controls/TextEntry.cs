@@ -23,10 +23,6 @@ public static class TextEntry
 
     public static readonly DependencyProperty IsEditingProperty = IsEditingKey.DependencyProperty;
 
-    // The text when the field was opened, for an End that doesn't keep the edit.
-    private static readonly DependencyProperty OpenedTextProperty = DependencyProperty.RegisterAttached(
-        "OpenedText", typeof(string), typeof(TextEntry), new PropertyMetadata(null));
-
     public static bool GetGate(DependencyObject box) => (bool)box.GetValue(GateProperty);
 
     public static void SetGate(DependencyObject box, bool value) => box.SetValue(GateProperty, value);
@@ -37,7 +33,6 @@ public static class TextEntry
     public static void Begin(TextBox box)
     {
         if (!GetGate(box) || GetIsEditing(box)) return;
-        box.SetValue(OpenedTextProperty, box.Text);
         box.IsReadOnly = false;
         box.SetValue(IsEditingKey, true);
         if (!box.IsKeyboardFocusWithin) box.Focus();
@@ -46,16 +41,13 @@ public static class TextEntry
 
     /// <summary>
     /// Closes the field: read-only again but still focused, so the pad goes on from here. commit
-    /// hands the text to its binding now (focus stays, so a LostFocus binding would wait);
-    /// otherwise the text goes back to what it was when opened.
+    /// hands the text to its binding now (focus stays, so a LostFocus binding would wait).
     /// </summary>
     public static void End(TextBox box, bool commit)
     {
         if (!GetIsEditing(box)) return;
         box.SetValue(IsEditingKey, false);
         if (commit) box.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
-        else box.Text = box.GetValue(OpenedTextProperty) as string ?? box.Text;
-        box.ClearValue(OpenedTextProperty);
         box.IsReadOnly = true;
         box.Select(box.Text.Length, 0);
         TouchKeyboard.Hide();
