@@ -23,8 +23,6 @@ public sealed class RunningGameMonitor
     private readonly SynchronizationContext? _context = SynchronizationContext.Current;
     private readonly object _gate = new();
     private readonly SemaphoreSlim _wake = new(0, 1);
-    /// <summary>Each process's program, read once per process id; only the sampling loop uses it.</summary>
-    private readonly Dictionary<int, string?> _paths = new();
     private IReadOnlyList<Marker> _markers = [];
     private IReadOnlyDictionary<string, int[]> _tracked = new Dictionary<string, int[]>();
     private string? _preferred;
@@ -224,23 +222,21 @@ public sealed class RunningGameMonitor
         }
     }
 
-    /// <summary>Every other process whose program can be read, with that program's full path.</summary>
-    private List<(int Pid, string Path)> Snapshot()
+    /// <summary>
+    /// Every other process whose program can be read, with that program's full path. Read afresh each
+    /// time: Windows soon gives a freed process id to a new process.
+    /// </summary>
+    private static List<(int Pid, string Path)> Snapshot()
     {
         var list = new List<(int, string)>();
-        var alive = new HashSet<int>();
         foreach (var process in Process.GetProcesses())
         {
             using (process)
             {
-                var pid = process.Id;
-                if (pid == Environment.ProcessId) continue;
-                alive.Add(pid);
-                if (!_paths.TryGetValue(pid, out var path)) _paths[pid] = path = ImagePath(process);
-                if (path is not null) list.Add((pid, path));
+                if (process.Id == Environment.ProcessId) continue;
+                if (ImagePath(process) is { } path) list.Add((process.Id, path));
             }
         }
-        foreach (var gone in _paths.Keys.Where(pid => !alive.Contains(pid)).ToList()) _paths.Remove(gone);
         return list;
     }
 
