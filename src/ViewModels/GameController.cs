@@ -969,6 +969,8 @@ public sealed class GameController
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
             var session = await Application.Current.Dispatcher.InvokeAsync(
                 () => EpicAccount.RenewAsync(_settings.EpicRefreshTokenProtected!, cts.Token)).Task.Unwrap();
+            // Each renewal hands out a new refresh token, and the stored one lapses within hours.
+            SaveEpicSession(session);
             var owned = await EpicAccount.GetOwnedGamesAsync(session, cts.Token);
             var found = await EpicStoreDetector.ToDetectedAsync(owned, _settings, cts.Token);
             var (added, games) = await Application.Current.Dispatcher.InvokeAsync(
