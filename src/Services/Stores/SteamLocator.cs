@@ -7,8 +7,9 @@ namespace Melrizo.Services.Stores;
 public static class SteamLocator
 {
     /// <summary>
-    /// The configured folder when it holds a steamapps folder, else the client's own registry
-    /// entries, else the default install folder; null when none of them holds steamapps.
+    /// A configured folder is the only one tried: null when it holds no steamapps folder, which is how
+    /// Settings refuses it. Without one, the client's own registry entries, else the default install
+    /// folder; null when none of them holds steamapps.
     /// </summary>
     public static string? FindSteamPath(string? configuredFolder)
     {
