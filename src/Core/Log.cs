@@ -13,8 +13,10 @@ public static class Log
 
     public static void Info(string message) => Write("INFO", message);
 
+    /// <summary>The exception is written whole: its type, message, stack and the exceptions it wraps
+    /// (an unobserved task's AggregateException, SafeFile's unreadable-file error).</summary>
     public static void Error(string message, Exception? ex) =>
-        Write("ERROR", ex is null ? message : $"{message}: {ex.GetType().Name}: {ex.Message}{Environment.NewLine}{ex.StackTrace}");
+        Write("ERROR", ex is null ? message : $"{message}: {ex}");
 
     private static void Write(string level, string message)
     {
