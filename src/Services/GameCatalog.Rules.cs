@@ -12,9 +12,10 @@ namespace Melrizo.Services;
 public sealed partial class GameCatalog
 {
     /// <summary>Edition names at the end of a title ("Skyrim Special Edition", "… - Game of the Year
-    /// Edition", "(GOTY)"): another edition of the same game, not another game.</summary>
+    /// Edition", "(GOTY)"): another edition of the same game, not another game. A year alone in
+    /// brackets ("DOOM (1993)") names another game of that name, so it stays.</summary>
     private static readonly Regex EditionTail = new(
-        @"(?:\s*[\(\[][^\)\]]*[\)\]]|[\s:\-–—]+(?:(?:digital\s+)?(?:game\s+of\s+the\s+year|goty|deluxe|definitive|complete|enhanced|ultimate|gold|special|premium|standard|anniversary|legendary|collector'?s)\s+)?edition|[\s:\-–—]+goty)\s*$",
+        @"(?:\s*[\(\[](?!\d{4}[\)\]])[^\)\]]*[\)\]]|[\s:\-–—]+(?:(?:digital\s+)?(?:game\s+of\s+the\s+year|goty|deluxe|definitive|complete|enhanced|ultimate|gold|special|premium|standard|anniversary|legendary|collector'?s)\s+)?edition|[\s:\-–—]+goty)\s*$",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     /// <summary>The words stores put in the name of downloadable content.</summary>

@@ -78,6 +78,7 @@ public class LibraryModelTests
         Assert.All(folds.Skip(1), f => Assert.Empty(f.Copies));
         Assert.True(GameCatalog.SameGame(portal, separate));
         Assert.False(GameCatalog.SameGame(portal, portal2));
+        Assert.False(GameCatalog.SameGame(Entry("DOOM (1993)", GameSource.Steam, "2280"), Entry("DOOM", GameSource.Steam, "379720")));
     }
 
     [Fact]
