@@ -883,10 +883,11 @@ public sealed class GameController
             // The catalog is also updated on the UI thread.
             var (added, games) = await Application.Current.Dispatcher.InvokeAsync(
                 () => _catalog.ApplyStoreLibraryCountingAdded(found));
-            // With nothing new, the toast gives the number of games the sync covers instead.
+            // With nothing new, the toast gives the number of games the sync covers instead: the
+            // ones it looked up and the ones the library already had.
             _shell.ShowToast(added > 0
                 ? Melrizo.Services.Loc.Count(added, "Found {0} new game in your GOG library.", "Found {0} new games in your GOG library.")
-                : Melrizo.Services.Loc.Count(GogStoreDetector.GameCount(games), "GOG syncing finished. It covers {0} game.", "GOG syncing finished. It covers {0} games."));
+                : Melrizo.Services.Loc.Count(GogStoreDetector.GameCount(games + known.Count), "GOG syncing finished. It covers {0} game.", "GOG syncing finished. It covers {0} games."));
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
         {
