@@ -42,15 +42,6 @@ public sealed partial class GameCatalog
     private static bool IsRemoved(IReadOnlyCollection<string> removed, GameSource source, string? sourceId) =>
         RemovedIdentity(source, sourceId) is { } id && removed.Contains(id, StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>Both entries share one card: same title key, or one is an add-on named after the other.</summary>
-    internal static bool SameGame(Game a, Game b)
-    {
-        string ka = TitleKey(a.Title), kb = TitleKey(b.Title);
-        return ka == kb
-            || IsAddOnTitle(b.Title) && !IsAddOnTitle(a.Title) && ka.Length >= 3 && kb.StartsWith(ka, StringComparison.Ordinal)
-            || IsAddOnTitle(a.Title) && !IsAddOnTitle(b.Title) && kb.Length >= 3 && ka.StartsWith(kb, StringComparison.Ordinal);
-    }
-
     /// <summary>One card and the entries folded into it.</summary>
     internal sealed record Fold(Game Card, IReadOnlyList<(Game Copy, bool IsAddOn)> Copies);
 
@@ -58,7 +49,9 @@ public sealed partial class GameCatalog
     /// One card per game, in library order. Entries with the same title key are one game; an entry
     /// named as an add-on joins the game whose key its own starts with (the longest such key).
     /// An entry kept separate is always its own card. Within a game the card is an installed
-    /// entry if there is one, then the one added first, so the card does not jump between copies.
+    /// entry if there is one, then the one added first, so it changes only when what is installed
+    /// does; the marks the person gave a copy (favorite, collections) move to the card, so they
+    /// stay on the game's card whichever copy that is.
     /// </summary>
     internal static IReadOnlyList<Fold> FoldCopies(IReadOnlyList<Game> games)
     {
@@ -86,11 +79,36 @@ public sealed partial class GameCatalog
         {
             var card = group.OrderByDescending(i => games[i].IsInstalled)
                 .ThenBy(i => games[i].AddedUtc).ThenBy(i => i).First();
+            foreach (var i in group.Where(i => i != card))
+            {
+                games[card].IsFavorite |= games[i].IsFavorite;
+                foreach (var name in games[i].Collections)
+                    if (!games[card].Collections.Contains(name, StringComparer.OrdinalIgnoreCase)) games[card].Collections.Add(name);
+                games[i].IsFavorite = false;
+                games[i].Collections.Clear();
+            }
             var copies = group.Where(i => i != card).Select(i => (games[i], false))
                 .Concat(addOnsOf.GetValueOrDefault(group, []).Select(i => (games[i], true)))
                 .ToList();
             return new Fold(games[card], copies);
         }).ToList();
+    }
+
+    /// <summary>The card that <paramref name="game"/> is on and the entries folded into it; with
+    /// <paramref name="keptSeparateToo"/>, as the fold would be were no entry kept separate. Worked
+    /// out on copies of the records, so the trial fold changes nothing in the library.</summary>
+    internal static IReadOnlyList<Game> SharingCardWith(IReadOnlyList<Game> games, Game game, bool keptSeparateToo)
+    {
+        var original = new Dictionary<Game, Game>();
+        var trial = games.Select(g =>
+        {
+            var copy = g.Clone();
+            copy.KeepSeparate &= !keptSeparateToo;
+            original[copy] = g;
+            return copy;
+        }).ToList();
+        var fold = FoldCopies(trial).First(f => original[f.Card] == game || f.Copies.Any(c => original[c.Copy] == game));
+        return [original[fold.Card], .. fold.Copies.Select(c => original[c.Copy])];
     }
 
     /// <summary>What a scan or a store sync did to the library.</summary>

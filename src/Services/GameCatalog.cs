@@ -227,11 +227,12 @@ public sealed partial class GameCatalog
         return merge;
     }
 
-    /// <summary>Keeps the game's copies as cards of their own, or folds them back into one.</summary>
+    /// <summary>Keeps the game's copies as cards of their own, or folds back into one card what
+    /// shares it once nothing is kept separate. Other games are left as they are.</summary>
     public void SetKeepSeparate(GameViewModel game, bool separate)
     {
-        foreach (var entry in _games.Where(card => card == game || SameGame(game.Game, card.Game)))
-            entry.Game.KeepSeparate = separate;
+        foreach (var entry in SharingCardWith(_games.Select(card => card.Game).ToList(), game.Game, keptSeparateToo: !separate))
+            entry.KeepSeparate = separate;
         Save();
         NotifyChanged();
     }

@@ -76,9 +76,44 @@ public class LibraryModelTests
         var witcher = folds[0];
         Assert.Equal([(gog, false), (dlc, true)], witcher.Copies);
         Assert.All(folds.Skip(1), f => Assert.Empty(f.Copies));
-        Assert.True(GameCatalog.SameGame(portal, separate));
-        Assert.False(GameCatalog.SameGame(portal, portal2));
-        Assert.False(GameCatalog.SameGame(Entry("DOOM (1993)", GameSource.Steam, "2280"), Entry("DOOM", GameSource.Steam, "379720")));
+        Assert.Equal(2, GameCatalog.FoldCopies([Entry("DOOM (1993)", GameSource.Steam, "2280"), Entry("DOOM", GameSource.Steam, "379720")]).Count);
+    }
+
+    [Fact]
+    public void A_favorite_and_collections_stay_on_the_card_when_another_copy_becomes_the_card()
+    {
+        var gog = Entry("Hades", GameSource.Gog, "g");
+        var epic = Entry("Hades", GameSource.Epic, "e", installed: false);
+        epic.AddedUtc = gog.AddedUtc.AddDays(-1);
+        gog.IsFavorite = true;
+        gog.Collections.Add("Roguelikes");
+        Assert.Same(gog, GameCatalog.FoldCopies([epic, gog])[0].Card);
+
+        GameCatalog.MergeFound([epic, gog], [new(GameSource.Epic, "e", "Hades", @"D:\Epic\Hades")], new HashSet<GameSource> { GameSource.Epic }, []);
+        var card = Assert.Single(GameCatalog.FoldCopies([epic, gog])).Card;
+
+        Assert.Same(epic, card);
+        Assert.True(card.IsFavorite);
+        Assert.Equal(["Roguelikes"], card.Collections);
+        card.IsFavorite = false;
+        Assert.False(GameCatalog.FoldCopies([epic, gog])[0].Card.IsFavorite);
+    }
+
+    [Fact]
+    public void Separating_copies_and_joining_them_back_touch_only_that_game()
+    {
+        var portal = Entry("Portal", GameSource.Steam, "400");
+        var portalEpic = Entry("Portal", GameSource.Epic, "p");
+        var portal2 = Entry("Portal 2", GameSource.Steam, "620");
+        var dlc = Entry("Portal 2 - Peer Review DLC", GameSource.Steam, "621");
+        List<Game> library = [portal, portalEpic, portal2, dlc];
+
+        var split = GameCatalog.SharingCardWith(library, portal, keptSeparateToo: false);
+        Assert.Equal([portal, portalEpic], split);
+        foreach (var g in split) g.KeepSeparate = true;
+        portal2.KeepSeparate = true;
+
+        Assert.Equal([portal, portalEpic], GameCatalog.SharingCardWith(library, portalEpic, keptSeparateToo: true));
     }
 
     [Fact]
