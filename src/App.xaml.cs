@@ -32,6 +32,7 @@ public partial class App : Application
     private MainWindow? _window;
     private System.Windows.Forms.NotifyIcon? _tray;
     private bool _exitConfirmed;
+    private bool _showingError;
 
     protected override void OnStartup(StartupEventArgs e)
     {
@@ -158,10 +159,19 @@ public partial class App : Application
         _tray.MouseClick += (_, _) => _window?.BringToFront();
     }
 
-    private static void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
+    private void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
     {
         Log.Error("Unhandled exception on the UI thread", e.Exception);
         e.Handled = true;
+        // The message box runs its own loop, where the same fault can strike again: one box at a time.
+        if (_showingError) return;
+        _showingError = true;
+        try
+        {
+            MessageBox.Show(Loc.F("Melrizo Launcher hit an unexpected error and will try to keep running.\n\nDetails were written to:\n{0}", AppPaths.LogFile),
+                Loc.T("Melrizo Launcher"), MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+        finally { _showingError = false; }
     }
 
     private static int ReadRefreshRate()
