@@ -77,7 +77,14 @@ public partial class App : Application
         // "Minimize to tray" is offered while save sync keeps running in the background; the icon
         // stays next to the clock for as long as that is on.
         vm.Controller.CanMinimizeToTray = () => KeepsSyncing(settings);
-        vm.Controller.MinimizeToTray = () => { UpdateTray(); window.Hide(); };
+        vm.Controller.MinimizeToTray = () =>
+        {
+            UpdateTray();
+            window.Hide();
+            _tray?.ShowBalloonTip(5000, Loc.T("Melrizo keeps running"),
+                Loc.T("Your other PCs can still check your saves. Click the icon to open Melrizo, or right-click it to exit."),
+                System.Windows.Forms.ToolTipIcon.Info);
+        };
         vm.Settings.SaveSync.BackgroundChanged += (_, _) => UpdateTray();
         // Closing the window asks first, then always closes Melrizo; exits through the power menu
         // or an update shut the application down without asking.
@@ -111,7 +118,7 @@ public partial class App : Application
             _settingsService.Save(_settings);
             Log.Info("Melrizo closed");
         }
-        _tray?.Dispose();
+        RemoveTray();
         _wake?.Dispose();
         _instance?.Dispose();
         base.OnExit(e);
@@ -145,18 +152,34 @@ public partial class App : Application
     {
         if (_settings is null || !KeepsSyncing(_settings))
         {
-            _tray?.Dispose();
-            _tray = null;
+            RemoveTray();
             return;
         }
         if (_tray is not null) return;
+        // Exit leaves as the power menu's Exit does, without asking.
+        var menu = new System.Windows.Forms.ContextMenuStrip();
+        menu.Items.Add(Loc.T("Open Melrizo"), null, (_, _) => _window?.BringToFront());
+        menu.Items.Add(Loc.T("Exit Melrizo"), null, (_, _) => _vm?.Controller.ExitMelrizo?.Invoke());
         _tray = new System.Windows.Forms.NotifyIcon
         {
             Icon = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!) ?? System.Drawing.SystemIcons.Application,
-            Text = "Melrizo",
+            Text = Loc.T("Melrizo Launcher · save sync is on"),
+            ContextMenuStrip = menu,
             Visible = true,
         };
-        _tray.MouseClick += (_, _) => _window?.BringToFront();
+        // The right button opens the menu; only a left click opens Melrizo.
+        _tray.MouseClick += (_, args) =>
+        {
+            if (args.Button == System.Windows.Forms.MouseButtons.Left) _window?.BringToFront();
+        };
+    }
+
+    /// <summary>The icon leaves the notification area at once; the menu is not the icon's to dispose.</summary>
+    private void RemoveTray()
+    {
+        _tray?.ContextMenuStrip?.Dispose();
+        _tray?.Dispose();
+        _tray = null;
     }
 
     private void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
