@@ -1035,6 +1035,8 @@ public static partial class Loc
         ["Tall covers on Home"] = "Portadas altas en el inicio",
         ["Soft"] = "Suave",
         ["Thanks to Robin for the ideas behind this update: smoother Vault Collection rows and the new background blur."] = "Gracias a Robin por las ideas de esta actualización: filas más fluidas en Vault Collection y el nuevo desenfoque del fondo.",
+        ["Language"] = "Idioma",
+        ["About"] = "Acerca de",
     };
 
     /// <summary>
@@ -2065,5 +2067,7 @@ public static partial class Loc
         ["Tall covers on Home"] = "Capas altas no início",
         ["Soft"] = "Suave",
         ["Thanks to Robin for the ideas behind this update: smoother Vault Collection rows and the new background blur."] = "Obrigado ao Robin pelas ideias desta atualização: fileiras mais suaves no Vault Collection e o novo desfoque do fundo.",
+        ["Language"] = "Idioma",
+        ["About"] = "Sobre",
     };
 }
