@@ -26,6 +26,7 @@ public sealed partial class AccountsView : UserControl
             if (d is not FrameworkElement { DataContext: SetupViewModel setup }) continue;
             Card.Style = null;
             Card.ClearValue(WidthProperty);
+            Card.ClearValue(MaxWidthProperty);
             Heading.Visibility = Visibility.Collapsed;
             CloseButton.Visibility = Visibility.Collapsed;
             ShowOn(SteamSection, nameof(SetupViewModel.IsSteam), setup);
