@@ -118,6 +118,19 @@ public static class QuickMotion
     {
         if (sender is FrameworkElement { RenderTransform: TranslateTransform shift })
             shift.BeginAnimation(TranslateTransform.XProperty, null);
+        if (sender is FrameworkElement bar)
+        {
+            bar.Loaded -= OnSweepReloaded;
+            bar.Loaded += OnSweepReloaded;
+        }
+    }
+
+    private static void OnSweepReloaded(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement bar) return;
+        bar.Loaded -= OnSweepReloaded;
+        if (GetSweep(bar))
+            OnSweepChanged(bar, new DependencyPropertyChangedEventArgs(SweepProperty, false, true));
     }
 
     public static bool GetReveal(DependencyObject d) => (bool)d.GetValue(RevealProperty);
