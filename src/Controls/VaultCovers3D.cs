@@ -317,7 +317,9 @@ static class VaultMeshes
             // any length the same way; without it the bounds would shrink to the text and short
             // captions would be stretched.
             dc.DrawRectangle(System.Windows.Media.Brushes.Transparent, null, new(0, 0, 600, 150));
+            dc.PushClip(new System.Windows.Media.RectangleGeometry(new System.Windows.Rect(0, 0, 600, 150)));
             Text(dc, text, 85, new(8, 8), light ? System.Windows.Media.Colors.White : ColorOf("#424956"), 580);
+            dc.Pop();
         }
         drawing.Freeze();
         var brush = new System.Windows.Media.DrawingBrush(drawing) { Stretch = System.Windows.Media.Stretch.Fill };
