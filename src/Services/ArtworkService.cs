@@ -76,7 +76,7 @@ public sealed class ArtworkService(AppSettings settings)
         // SteamGridDB remains the source of games the store never had.
         if (game is { Source: GameSource.Steam, SourceId: var steamId } &&
             StoreText.IsNumericId(steamId) &&
-            await DownloadSteamCoverAsync(steamId, gameId, ct) is { } own)
+            await TrySourceAsync((_, token) => DownloadSteamCoverAsync(steamId, gameId, token), game, ct) is { } own)
         {
             return own;
         }
@@ -132,11 +132,20 @@ public sealed class ArtworkService(AppSettings settings)
         }
         // The name search honours RejectedArtIds, so a rejected Steam match moves on to another
         // app.
-        if (await SteamMatchAsync(game, ct) is { } appId &&
-            await DownloadSteamCoverAsync(appId.ToString(), gameId, ct) is { } steam)
+        try
         {
-            game.ArtMatchId = $"steam:{appId}";
-            return steam;
+            if (await SteamMatchAsync(game, ct) is { } appId &&
+                await DownloadSteamCoverAsync(appId.ToString(), gameId, ct) is { } steam)
+            {
+                game.ArtMatchId = $"steam:{appId}";
+                return steam;
+            }
+        }
+        catch (Exception exception) when (exception is
+            HttpRequestException or JsonException or TaskCanceledException or IOException
+            or UnauthorizedAccessException && !ct.IsCancellationRequested)
+        {
+            Log.Info($"Steam cover lookup failed ({exception.GetType().Name}); trying the next source");
         }
         return await FetchFromOtherSourcesAsync(game, ct);
     }
