@@ -283,10 +283,10 @@ public sealed class InputService : IDisposable
     private static uint StickToDpad(short x, short y)
     {
         // 16000 is roughly half of the stick's ±32767 range.
-        if (Math.Abs(x) < StickThreshold && Math.Abs(y) < StickThreshold) return 0;
+        if (Math.Abs((int)x) < StickThreshold && Math.Abs((int)y) < StickThreshold) return 0;
         // When both axes are equal, vertical wins. A diagonal yields only its stronger axis, never
         // two directions.
-        if (Math.Abs(y) >= Math.Abs(x)) return y > 0 ? DpadUp : DpadDown;
+        if (Math.Abs((int)y) >= Math.Abs((int)x)) return y > 0 ? DpadUp : DpadDown;
         return x > 0 ? DpadRight : DpadLeft;
     }
 
