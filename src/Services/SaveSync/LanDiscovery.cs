@@ -125,9 +125,10 @@ public sealed class LanDiscovery : IDisposable
         while (!ct.IsCancellationRequested)
         {
             UdpReceiveResult result;
-            // Cancellation, disposal and socket errors all end the loop for good. Nothing restarts
-            // it.
+            // Cancellation and disposal end the loop for good. A socket error skips to the next
+            // receive.
             try { result = await udp.ReceiveAsync(ct).ConfigureAwait(false); }
+            catch (SocketException) when (!ct.IsCancellationRequested) { continue; }
             catch { break; }
             switch (result.RemoteEndPoint.AddressFamily)
             {
