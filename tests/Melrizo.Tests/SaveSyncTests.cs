@@ -130,7 +130,7 @@ public class SaveSyncSessionTests
                 await client.SendAsync(new JsonObject { ["t"] = "snapshot", ["key"] = "steam:10" }, None);
                 Assert.Equal("steam:10", (string?)(await server.ReceiveAsync(None))["key"]);
                 var save = new SaveSnapshot([new SaveFile("<game>/slot.sav", 3, 1, new string('a', 64))]);
-                await server.SendAsync(SyncProtocol.SnapshotMessage(save, ["<game>/slot.sav", "C:/Windows"]), None);
+                await server.SendAsync(SyncProtocol.SnapshotMessage(save, ["<game>/slot.sav", "C:/Windows", @"<home>\AppData\Local\Game\slot.sav"]), None);
                 var (received, patterns) = SyncProtocol.ReadSnapshot(await client.ReceiveAsync(None));
                 Assert.Equal((save.Hash, "<game>/slot.sav"), (received.Hash, Assert.Single(patterns)));
             }

@@ -167,7 +167,7 @@ public static class SavePaths
         if (token is not GameToken and not SteamToken
             && !KnownFolders().Any(k => k.Token == token)) return false;
 
-        string tail = pattern[(close + 1)..].TrimStart('/');
+        string tail = pattern[(close + 1)..].Replace('\\', '/').TrimStart('/');
         string[] parts = tail.Split('/', StringSplitOptions.RemoveEmptyEntries);
         if (parts.Any(p => p == ".." || p == "." || p.Contains(':') || p.Contains('<') || p.Contains('>')))
             return false;
