@@ -413,9 +413,13 @@ public sealed class GameController
             // only while this is the running card.
             var id = ProcessIdOf(current);
             _monitor.ForceClose(id);
-            await _monitor.WaitUntilClosedAsync(id, TimeSpan.FromSeconds(6));
-            OnRunningGameChanged(null);
-            StartGame(next);
+            if (await _monitor.WaitUntilClosedAsync(id, TimeSpan.FromSeconds(6)))
+            {
+                OnRunningGameChanged(null);
+                StartGame(next);
+                return;
+            }
+            _shell.ShowToast(Melrizo.Services.Loc.F("{0} is still running. Windows may need a moment, or the game needs to be closed from Task Manager.", current.Title));
         }
         catch (Exception ex)
         {
