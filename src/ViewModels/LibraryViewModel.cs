@@ -94,6 +94,7 @@ public sealed class LibraryViewModel : ObservableObject
             OnPropertyChanged(nameof(InstalledOnly));
             OnPropertyChanged(nameof(ShowText));
             OnPropertyChanged(nameof(StoreText));
+            OnPropertyChanged(nameof(ViewTitle));
             ResetAndRebuild();
         });
         ShowMoreCommand = new RelayCommand(() =>
@@ -119,6 +120,7 @@ public sealed class LibraryViewModel : ObservableObject
             _settings.LibrarySort = SortChoices[next];
             _persist();
             OnPropertyChanged(nameof(SortText));
+            OnPropertyChanged(nameof(ViewTitle));
             ResetAndRebuild();
             SortChanged?.Invoke(this, EventArgs.Empty);
         });
@@ -315,6 +317,7 @@ public sealed class LibraryViewModel : ObservableObject
         {
             _show = ShowAll;
             OnPropertyChanged(nameof(ShowText));
+            OnPropertyChanged(nameof(ViewTitle));
             ResetAndRebuild();
         }
     }
@@ -355,6 +358,7 @@ public sealed class LibraryViewModel : ObservableObject
         // The sort was changed elsewhere: dropping the override lets the saved sort show.
         _sortOverride = null;
         OnPropertyChanged(nameof(SortText));
+        OnPropertyChanged(nameof(ViewTitle));
         ResetAndRebuild();
     }
 
@@ -398,6 +402,7 @@ public sealed class LibraryViewModel : ObservableObject
             _show = value ? ShowFavorites : ShowAll;
             OnPropertyChanged();
             OnPropertyChanged(nameof(ShowText));
+            OnPropertyChanged(nameof(ViewTitle));
             ResetAndRebuild();
         }
     }
@@ -414,6 +419,7 @@ public sealed class LibraryViewModel : ObservableObject
             _show = value ? ShowInstalled : ShowAll;
             OnPropertyChanged();
             OnPropertyChanged(nameof(ShowText));
+            OnPropertyChanged(nameof(ViewTitle));
             ResetAndRebuild();
         }
     }
