@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Melrizo.Tests;
 
-/// <summary>Jobs 6 and 13: what a hand-added shortcut or script really starts.</summary>
+/// <summary>What a hand-added shortcut or script really starts.</summary>
 public class LaunchTests
 {
     /// <summary>A shell link with a local base path in its link info and unicode arguments.</summary>

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Melrizo.Tests;
 
-/// <summary>Job 1: games.json survives a damaged write through its backup.</summary>
+/// <summary>games.json survives a damaged write through its backup.</summary>
 public class LibraryFileTests
 {
     private static Game Named(string title) => new() { Title = title, Source = GameSource.Steam, SourceId = "10" };

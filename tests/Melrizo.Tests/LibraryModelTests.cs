@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Melrizo.Tests;
 
-/// <summary>Area C: the library's rules (jobs 2, 15, 23, 24) and game details (jobs 18, 20).</summary>
+/// <summary>The library's rules and game details.</summary>
 public class LibraryModelTests
 {
     private static Game Entry(string title, GameSource source, string id, bool installed = true) =>

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Melrizo.Tests;
 
-/// <summary>Jobs 45 and 46: pairing two PCs and reading where games keep their saves.</summary>
+/// <summary>Pairing two PCs and reading where games keep their saves.</summary>
 public class SaveSyncTests
 {
     [Fact]
@@ -61,7 +61,7 @@ public class SaveSyncTests
     }
 }
 
-/// <summary>Jobs 45–47 through the service's own protocol, offer rule and file swaps.</summary>
+/// <summary>Save sync through the service's own protocol, offer rule and file swaps.</summary>
 public class SaveSyncSessionTests
 {
     private static readonly CancellationToken None = CancellationToken.None;

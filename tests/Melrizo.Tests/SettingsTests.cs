@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Melrizo.Tests;
 
-/// <summary>Jobs 37–40 and 43: settings.json, accent colours, sizes, button glyphs and the setup offer.</summary>
+/// <summary>settings.json, accent colours, sizes, button glyphs and the setup offer.</summary>
 public class SettingsTests
 {
     private static void NoSettingsFile()

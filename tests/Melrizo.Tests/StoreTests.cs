@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Melrizo.Tests;
 
-/// <summary>Job 2: scanning the store clients' own records for installed games.</summary>
+/// <summary>Scanning the store clients' own records for installed games.</summary>
 public class StoreTests
 {
     private static void Manifest(string steamapps, string appId, string name, string installDir, int flags = 4)

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Melrizo.Tests;
 
-/// <summary>Jobs 33–35, 39, 41 and 42: status, device, pad family, start with Windows, updates.</summary>
+/// <summary>Status, device, pad family, start with Windows, updates.</summary>
 public class SystemTests
 {
     private static UpdateInfo Feed(string json) => UpdateService.Parse(Encoding.UTF8.GetBytes(json))!;
