@@ -103,11 +103,11 @@ public sealed class WindowService : IWindowService
         {
             ShowWindow(hwnd, SwRestore);
 
-            var ours = GetForegroundWindow();
+            var foreground = GetForegroundWindow();
             // Already the foreground window, so nothing more is needed.
-            if (ours == hwnd) return;
+            if (foreground == hwnd) return;
 
-            uint theirThread = GetWindowThreadProcessId(ours, out _);
+            uint theirThread = GetWindowThreadProcessId(foreground, out _);
             uint myThread    = GetCurrentThreadId();
             // Zero means no owning thread was found. The same thread needs no input attaching.
             if (theirThread == 0 || theirThread == myThread)
