@@ -71,10 +71,10 @@ public static class PowerActions
                 Marshal.WriteByte(buffer, i, 0);
             // If the capabilities cannot be read, the direct suspend is tried.
             if (!GetPwrCapabilities(buffer)) return false;
-            bool sleepBroker = Marshal.ReadByte(buffer, 20) != 0;
+            bool modernStandby = Marshal.ReadByte(buffer, 20) != 0;
             bool s3 = Marshal.ReadByte(buffer, 5) != 0;
             // A machine without S3 counts as Modern Standby even when byte 20 is zero.
-            return sleepBroker || !s3;
+            return modernStandby || !s3;
         }
         finally { Marshal.FreeHGlobal(buffer); }
     }
