@@ -21,7 +21,7 @@ public sealed class WindowService : IWindowService
         // A DPI change alters how device pixels map to WPF units, so the monitor cover is
         // recomputed.
         _window.DpiChanged += (_, _) => { if (IsFullscreen) CoverMonitor(); };
-        SystemParametersChanged();
+        CoverMonitorOnDisplayChange();
     }
 
     public bool IsFullscreen { get; private set; }
@@ -153,7 +153,7 @@ public sealed class WindowService : IWindowService
         public int Left, Top, Right, Bottom;
     }
 
-    void SystemParametersChanged()
+    void CoverMonitorOnDisplayChange()
     {
         //Without this, a display change leaves the fullscreen window at the size and position
         //it measured before the change.
