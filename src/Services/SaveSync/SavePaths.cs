@@ -187,19 +187,19 @@ public static class SavePaths
         }
 
         // Known application/system areas never appear as a sync prefix.
-        string depth = "/" + tail.ToLowerInvariant() + "/";
+        string lowerTail = "/" + tail.ToLowerInvariant() + "/";
         // The prefix checks compare whole segments: "/microsoft/" blocks "Microsoft/..." but not
         // "MicrosoftGames/...". Lowercasing makes them case-insensitive.
-        if (token == "<winAppData>" && (depth.StartsWith("/microsoft/") || depth.StartsWith("/melrizo/")))
+        if (token == "<winAppData>" && (lowerTail.StartsWith("/microsoft/") || lowerTail.StartsWith("/melrizo/")))
             return false;
-        if (token == "<winLocalAppData>" && (depth.StartsWith("/microsoft/") || depth.StartsWith("/packages/")
-            || depth.StartsWith("/melrizo/") || depth.StartsWith("/temp/"))) return false;
-        if (token == "<home>" && (depth.StartsWith("/appdata/") || depth.StartsWith("/desktop/")
-            || depth.StartsWith("/.ssh/"))) return false;
-        if (token == "<winProgramData>" && (depth.StartsWith("/microsoft/") || depth.StartsWith("/packages/")))
+        if (token == "<winLocalAppData>" && (lowerTail.StartsWith("/microsoft/") || lowerTail.StartsWith("/packages/")
+            || lowerTail.StartsWith("/melrizo/") || lowerTail.StartsWith("/temp/"))) return false;
+        if (token == "<home>" && (lowerTail.StartsWith("/appdata/") || lowerTail.StartsWith("/desktop/")
+            || lowerTail.StartsWith("/.ssh/"))) return false;
+        if (token == "<winProgramData>" && (lowerTail.StartsWith("/microsoft/") || lowerTail.StartsWith("/packages/")))
             return false;
         // Under Steam, only the per-user userdata tree may be synced.
-        if (token == SteamToken && !depth.StartsWith("/userdata/")) return false;
+        if (token == SteamToken && !lowerTail.StartsWith("/userdata/")) return false;
         return true;
     }
 
@@ -296,12 +296,12 @@ public static class SavePaths
             // A fully concrete pattern, one with "**", or one whose last segment has no dot may
             // name a folder, so up to 12 levels are scanned. Otherwise the wildcard segments above
             // the file name set the depth: "Saves\*\slot?.sav" gives 1.
-            int tail = concrete == parts.Length || expanded.Contains("**") || !fileName.Contains('.')
+            int depth = concrete == parts.Length || expanded.Contains("**") || !fileName.Contains('.')
                 ? 12
                 : Math.Max(0, remaining - 1);
             // IsExact holds only when the expansion contains no wildcard at all.
             return new Matcher(concreteDir, new Regex(regex.ToString(),
-                RegexOptions.IgnoreCase | RegexOptions.CultureInvariant), concrete == parts.Length, tail);
+                RegexOptions.IgnoreCase | RegexOptions.CultureInvariant), concrete == parts.Length, depth);
         }
 
         /// <summary>
