@@ -164,7 +164,7 @@ public sealed class SaveWatcher : IDisposable
                 // time.
                 if (info.LastWriteTimeUtc < _startedUtc.AddSeconds(-5)) continue;
                 // Files over 512 MB (536,870,912 bytes) are never taken as saves.
-                if (info.Length > 512L * 1024 * 1024) continue;
+                if (info.Length > SavePaths.MaxFileBytes) continue;
                 if (SavePaths.IsNoise(path) || !SavePaths.IsWritableSaveFile(path)) continue;
                 if (LooksLikeSettings(path)) continue;
                 // The appended separator stops C:\Games\Foo from claiming a file in
