@@ -19,8 +19,7 @@ public static class StoreText
     public static string CleanTitle(string? s)
     {
         var sb = new System.Text.StringBuilder();
-        var src = s ?? "";
-        foreach (var ch in src) if (!char.IsControl(ch)) sb.Append(ch);
+        foreach (var ch in s ?? "") if (!char.IsControl(ch)) sb.Append(ch);
         var t = sb.ToString().Trim();
         // The title is cut to 100 characters and trimmed again, so the cut cannot leave trailing
         // spaces.
