@@ -84,9 +84,8 @@ public sealed class DownloadManager
                         last = p;
                         _ui.InvokeAsync(() => game.SetDownload(p));
                     }), cts.Token);
-                string installed = folder;
                 // Posted before Done's own post, so onInstalled runs before Finished.
-                _ui.InvokeAsync(() => onInstalled(installed));
+                _ui.InvokeAsync(() => onInstalled(folder));
                 Done(game, true, Loc.F("{0} is installed.", game.Title));
             }
             catch (OperationCanceledException) when (cts.IsCancellationRequested)
