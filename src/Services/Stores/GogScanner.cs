@@ -121,9 +121,9 @@ public static class GogScanner
                 if (primary) break;
             }
             if (chosen is null) return null;
-            JsonElement task_ = chosen.Value;
+            JsonElement playTask = chosen.Value;
 
-            string? relExe = Str(task_, "path");
+            string? relExe = Str(playTask, "path");
             if (string.IsNullOrWhiteSpace(relExe)) return null;
 
             // The .info file uses forward slashes; they are converted before the path is resolved.
@@ -132,7 +132,7 @@ public static class GogScanner
             // belongs to.
             if (!StoreText.IsInside(folder, exe) || GameLauncher.Validate(exe) != null) return null;
 
-            string? workingDir = Str(task_, "workingDir");
+            string? workingDir = Str(playTask, "workingDir");
             string? workingFull = string.IsNullOrWhiteSpace(workingDir)
                 ? Path.GetDirectoryName(exe)
                 : Path.GetFullPath(Path.Combine(folder, workingDir));
@@ -143,7 +143,7 @@ public static class GogScanner
             // Without a name, the id is used as the title.
             return new DetectedGame(GameSource.Gog, id, StoreText.CleanTitle(string.IsNullOrWhiteSpace(name) ? id : name!), folder,
                 ExecutablePath: exe,
-                Arguments: Str(task_, "arguments"),
+                Arguments: Str(playTask, "arguments"),
                 WorkingDirectory: workingFull);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or ArgumentException)
