@@ -613,7 +613,7 @@ public sealed class MainViewModel : ObservableObject, IShell
             _vaultIntroTimer = null;
             // Recorded as offered before the theme check, so a user already on Vault is never
             // asked later.
-            _settings.VaultIntroductionVersion = 1;
+            _settings.VaultIntroductionVersion = VaultIntroduction.Version;
             _store.Save(_settings);
             if (UiThemes.Current == "Vault") return;
             ShowDialog(new VaultIntroViewModel(() =>
@@ -663,7 +663,7 @@ public sealed class MainViewModel : ObservableObject, IShell
         }
         // The setup greeting is this session's welcome; the Vault introduction must not
         // follow it up with a second one.
-        if (offer == SetupOffer.Full) _settings.VaultIntroductionVersion = 1;
+        if (offer == SetupOffer.Full) _settings.VaultIntroductionVersion = VaultIntroduction.Version;
         // Polls every 400 ms until no dialog, launch, rest or running game stands in the way.
         _setupTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
         _setupTimer.Tick += (_, _) =>
