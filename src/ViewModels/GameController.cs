@@ -1536,8 +1536,7 @@ public sealed class GameController
         try
         {
             Directory.CreateDirectory(AppPaths.ArtworkDirectory);
-            var artworkDirectory = AppPaths.ArtworkDirectory;
-            var target = Path.Combine(artworkDirectory,
+            var target = Path.Combine(AppPaths.ArtworkDirectory,
                 $"{gameId}-{kind}-{DateTime.UtcNow.Ticks}{Path.GetExtension(source).ToLowerInvariant()}");
             File.Copy(source, target, overwrite: true);
             return target;
