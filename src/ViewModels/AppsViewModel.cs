@@ -493,9 +493,9 @@ public sealed class AppsViewModel : ObservableObject
         // checked again.
         if (editing is null || !string.Equals(editing.CoverPath, cover.Trim().Trim('"'), StringComparison.OrdinalIgnoreCase))
         {
-            var problem2 = ValidateCover(cover);   // unchanged covers are left alone, so an old file can't block a rename
-            if (problem2 is not null)
-                return problem2;
+            var coverProblem = ValidateCover(cover);   // unchanged covers are left alone, so an old file can't block a rename
+            if (coverProblem is not null)
+                return coverProblem;
         }
 
         // The cap of 60 only blocks adding. An app can still be edited when the list is full.
