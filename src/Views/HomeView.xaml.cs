@@ -271,7 +271,7 @@ namespace Melrizo.Views
             // Tiles farther than this from the center are hidden.
             double reach = mid + _selW + 2 * (smallSlot + TileGap);
 
-            var ms = (int)(animate ? Motion.Profile.FocusMs + 80 : 0);
+            var ms = animate ? Motion.Profile.FocusMs + 80 : 0;
             for (int i = 0; i < tiles.Count; i++) {
                 var tile = tiles[i];
                 var (scale, shift) = TransformsOf(tile);
