@@ -363,7 +363,7 @@ public partial class LumenHomeView : UserControl
         // Clear any running animation, then make the end value the base value, so the property
         // rests at `to` when the timeline stops and snaps straight there when motion is off or ms
         // is zero.
-        var element = (DependencyObject)(object)target;
+        var element = (DependencyObject)target;
         target.BeginAnimation(property, null);
         element.SetValue(property, to);
         if (!Motion.Enabled || ms <= 0)
