@@ -264,9 +264,8 @@ namespace Melrizo.Views
 
             _currentIndex = Math.Clamp(_currentIndex, 0, tiles.Count - 1);
             double mid = w / 2;
-            double selH = _selH;
             // Center vertically, but never above the top of the row.
-            double top = Math.Max(0, (RowHost.ActualHeight - selH) / 2);
+            double top = Math.Max(0, (RowHost.ActualHeight - _selH) / 2);
             double smallSlot = _selW * SmallScale;
             // Tiles farther than this from the center are hidden.
             double reach = mid + _selW + 2 * (smallSlot + TileGap);
