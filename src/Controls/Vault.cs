@@ -49,8 +49,7 @@ namespace Melrizo.Controls
             stack.Children.Add(hint);
             // The layout uses fixed pixel sizes, and the Viewbox scales all of it uniformly to the
             // space available.
-            var box = new Viewbox { Stretch = Stretch.Uniform, StretchDirection = StretchDirection.Both, Child = stack };
-            Content = box;
+            Content = new Viewbox { Stretch = Stretch.Uniform, StretchDirection = StretchDirection.Both, Child = stack };
             Unloaded += (_, _) => Stop();
         }
         public bool Start(GameViewModel game)
