@@ -143,8 +143,7 @@ public sealed class XmbView : UserControl, IDirectionalNavigation
 
     private void OnListsChanged(object? sender, EventArgs e)
     {
-        var keepSelected = CurrentGame;
-        BuildCategories(keepSelected);
+        BuildCategories(CurrentGame);
         ClearItems();
         Render(animate: false);
     }
@@ -725,8 +724,7 @@ public sealed class XmbView : UserControl, IDirectionalNavigation
             RenderTransform = new TranslateTransform(1, 1.5),
             IsHitTestVisible = false,
         };
-        var grid = new Grid { Children = { shadow, text } };
-        return grid;
+        return new Grid { Children = { shadow, text } };
     }
 
     // ============================================================
