@@ -207,12 +207,11 @@ static class VaultMeshes
             new System.Windows.Rect(full.Width * 0.04, strip.Bottom + full.Height * 0.025,
                 full.Width * 0.92, full.Height * 0.825)
         };
-        bool end = disc;
         bool serial = switchCard;
         // On disc-type media the logo sits at 83.7% to 93% of the height, inside the bottom band
         // that starts at 82.5%; otherwise it is placed relative to the top band, whose origin is
         // the label's.
-        var logoBox = end
+        var logoBox = disc
             ? new System.Windows.Rect(strip.Width * 0.27, full.Height * 0.837, strip.Width * 0.46, full.Height * 0.093)
             : new System.Windows.Rect(strip.Width * 0.05, strip.Height * 0.12, strip.Width * 0.9, strip.Height * 0.72);
         var drawing = new System.Windows.Media.DrawingGroup();
