@@ -76,10 +76,9 @@ public partial class LibraryView
         SelectedTitle.SetResourceReference(TextBlock.ForegroundProperty,
             theme == UiThemes.Hybrid ? "AccentBrush" : "TextBrush");
 
-        bool modernVisibility = modern;
-        SearchArea.Visibility = modernVisibility ? Visibility.Visible : Visibility.Collapsed;
-        SortButton.Visibility = modernVisibility ? Visibility.Visible : Visibility.Collapsed;
-        ShowButton.Visibility = modernVisibility ? Visibility.Visible : Visibility.Collapsed;
+        SearchArea.Visibility = modern ? Visibility.Visible : Visibility.Collapsed;
+        SortButton.Visibility = modern ? Visibility.Visible : Visibility.Collapsed;
+        ShowButton.Visibility = modern ? Visibility.Visible : Visibility.Collapsed;
         ViewTitle.Visibility = modern ? Visibility.Visible : Visibility.Collapsed;
 
         Schedule();
