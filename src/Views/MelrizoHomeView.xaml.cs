@@ -365,9 +365,8 @@ public partial class MelrizoHomeView : UserControl
         }
 
         double bottom = top + section.ActualHeight;
-        double clip = Viewport.ActualHeight;
         // This is the smallest offset that shows the section's bottom with a 16 px gap.
-        double needed = Math.Max(0, bottom - clip + 16);
+        double needed = Math.Max(0, bottom - Viewport.ActualHeight + 16);
         // Candidate stops are the page top and each visible section top less 14. The smallest stop
         // that shows the bottom without passing the section's top wins. With none, the section top
         // sits 14 px below the view top.
