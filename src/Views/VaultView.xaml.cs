@@ -406,18 +406,17 @@ public partial class VaultView: UserControl
 			// FocusRoom around it.
 			if (CollectionScroll is { ViewportHeight: > 0 } page)
 			{
-				// width holds the tile's top relative to the page viewport, not a width.
-				var width = tile.TransformToAncestor(page).Transform(new Point(0, 0)).Y;
+				var top = tile.TransformToAncestor(page).Transform(new Point(0, 0)).Y;
 				// Room is at most FocusRoom and at least 0. A 260-tall tile in a 300-tall viewport
 				// gets 20.
 				var room = Math.Min(FocusRoom, Math.Max(0, (page.ViewportHeight - tile.ActualHeight) / 2));
 
 				double target;
 				if (RowTop(tile, page) is { } rowTop &&
-					width + tile.ActualHeight - rowTop + room <= page.ViewportHeight)
+					top + tile.ActualHeight - rowTop + room <= page.ViewportHeight)
 				{
 					// The row fits down to this tile: keep its top in view.
-					target = Math.Max(room, width - rowTop + 4);
+					target = Math.Max(room, top - rowTop + 4);
 				}
 				else
 				{
@@ -426,12 +425,12 @@ public partial class VaultView: UserControl
 
 				// A tile above target is scrolled down to it. Otherwise, if its bottom plus room
 				// passes the viewport, the page scrolls just enough to show it.
-				if (width < target)
+				if (top < target)
 					page.ScrollToVerticalOffset(Math.Max(0,
-						page.VerticalOffset + width - target));
-				else if (width + tile.ActualHeight + room > page.ViewportHeight)
+						page.VerticalOffset + top - target));
+				else if (top + tile.ActualHeight + room > page.ViewportHeight)
 					page.ScrollToVerticalOffset(Math.Min(page.ScrollableHeight,
-						page.VerticalOffset + width + tile.ActualHeight + room
+						page.VerticalOffset + top + tile.ActualHeight + room
 						- page.ViewportHeight));
 			}
 		}
