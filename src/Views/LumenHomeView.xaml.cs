@@ -227,18 +227,18 @@ public partial class LumenHomeView : UserControl
             return;
 
         double w = HomeRow.Res("LuTileW", 220);
-        var (centerX, centerY) = TileOrigin(_current, index, w);
+        var (left, top) = TileOrigin(_current, index, w);
 
         // The first placement must be exact and instant: animating it would
         // show the seam the halo exists to hide.
         int ms = animate && _haloPlaced ? 340 : 0;
-        Motion.Animate(HaloShift, TranslateTransform.XProperty, centerX - HaloPad, ms, easing: Settle);
-        Motion.Animate(HaloShift, TranslateTransform.YProperty, centerY - HaloPad, 0);
+        Motion.Animate(HaloShift, TranslateTransform.XProperty, left - HaloPad, ms, easing: Settle);
+        Motion.Animate(HaloShift, TranslateTransform.YProperty, top - HaloPad, 0);
         Motion.Animate(HaloScale, ScaleTransform.ScaleXProperty, Grow, ms, easing: Settle);
         Motion.Animate(HaloScale, ScaleTransform.ScaleYProperty, Grow, ms, easing: Settle);
         _haloPlaced = true;
 
-        ScrollTo(centerX, animate);
+        ScrollTo(left, animate);
     }
 
     // Where the tile sits in the options panel.
@@ -264,7 +264,7 @@ public partial class LumenHomeView : UserControl
         return (index * (w + Gap), 0);   // not laid out yet
     }
 
-    void ScrollTo(double tileCenterX, bool animate)
+    void ScrollTo(double tileLeft, bool animate)
     {
         double w = HomeRow.Res("LuTileW", 220);
 
@@ -282,7 +282,7 @@ public partial class LumenHomeView : UserControl
         double center = ActualWidth / 2 - sourceX;
         // TileOrigin returns the tile's left edge, so half a tile width is added back to centre
         // the tile under the view's midpoint. The offset is whole pixels and never negative.
-        double target = Math.Max(0, Math.Round(RowHost.Margin.Left + tileCenterX + w / 2 - center));
+        double target = Math.Max(0, Math.Round(RowHost.Margin.Left + tileLeft + w / 2 - center));
         // Sub-pixel moves are skipped so an animation already in flight is not restarted for no
         // visible change.
         if (Math.Abs(target - _slide.Offset) < 0.5)
