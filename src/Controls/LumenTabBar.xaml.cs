@@ -165,7 +165,7 @@ public partial class LumenTabBar : UserControl
     {
         var fromX = _x;
         // _width is in pixels; Run receives it divided by IndicatorBase.
-        var fromScale = _width;
+        var fromWidth = _width;
         var movingRight = x > fromX;
 
         // At the 45% mark the indicator spans both the old and the new
@@ -174,10 +174,10 @@ public partial class LumenTabBar : UserControl
         var middleX = movingRight ? fromX : x;
         // This is the span from the trailing old edge to the leading new edge. Moving from x 0,
         // width 84, to x 120, width 84, the middle is x 0 with width 204, which is scale 2.04.
-        var middleScale = movingRight ? x + width - fromX : fromX + fromScale - x;
+        var middleWidth = movingRight ? x + width - fromX : fromX + fromWidth - x;
         _x = x;
         _width = width;
         Run(IndicatorShift, System.Windows.Media.TranslateTransform.XProperty, fromX, middleX, x, ms);
-        Run(IndicatorScale, System.Windows.Media.ScaleTransform.ScaleXProperty, fromScale / IndicatorBase, middleScale / IndicatorBase, width / IndicatorBase, ms);
+        Run(IndicatorScale, System.Windows.Media.ScaleTransform.ScaleXProperty, fromWidth / IndicatorBase, middleWidth / IndicatorBase, width / IndicatorBase, ms);
     }
 }
