@@ -354,13 +354,13 @@ static class VaultPrint
         // The artwork is enlarged up to 1.45x within the face; any margin
         // left around it is filled by stretching the image's outermost
         // rows and columns.
-        double scaleX = System.Math.Min(face.Width, box.Width * 1.45);
+        double width = System.Math.Min(face.Width, box.Width * 1.45);
         // For a face 100 wide and a fitted box 60 wide, the target is 87 wide, leaving 6.5 on each
         // side for the edge fill.
-        double scaleY = System.Math.Min(face.Height, box.Height * 1.45);
-        double left = face.X + (face.Width - scaleX) / 2;
-        double top = face.Y + (face.Height - scaleY) / 2;
-        var target = new System.Windows.Rect(left, top, scaleX, scaleY);
+        double height = System.Math.Min(face.Height, box.Height * 1.45);
+        double left = face.X + (face.Width - width) / 2;
+        double top = face.Y + (face.Height - height) / 2;
+        var target = new System.Windows.Rect(left, top, width, height);
         void Edge(System.Windows.Rect area, System.Windows.Rect sample)
         {
             if (area.Width <= 0 || area.Height <= 0)
@@ -372,17 +372,17 @@ static class VaultPrint
                 Stretch = System.Windows.Media.Stretch.Fill
             }, null, area);
         }
-        if (scaleX < face.Width)
+        if (width < face.Width)
         {
             // Each margin stretches a 0.2% slice of the image's edge; the 0.01 overlap hides the
             // seam against the image.
-            Edge(new System.Windows.Rect(face.Left, top, left - face.Left + 0.01, scaleY), new(0, 0, 0.002, 1));
-            Edge(new System.Windows.Rect(target.Right - 0.01, top, face.Right - target.Right + 0.01, scaleY), new(0.998, 0, 0.002, 1));
+            Edge(new System.Windows.Rect(face.Left, top, left - face.Left + 0.01, height), new(0, 0, 0.002, 1));
+            Edge(new System.Windows.Rect(target.Right - 0.01, top, face.Right - target.Right + 0.01, height), new(0.998, 0, 0.002, 1));
         }
-        if (scaleY < face.Height)
+        if (height < face.Height)
         {
-            Edge(new System.Windows.Rect(left, face.Top, scaleX, top - face.Top + 0.01), new(0, 0, 1, 0.002));
-            Edge(new System.Windows.Rect(left, target.Bottom - 0.01, scaleX, face.Bottom - target.Bottom + 0.01), new(0, 0.998, 1, 0.002));
+            Edge(new System.Windows.Rect(left, face.Top, width, top - face.Top + 0.01), new(0, 0, 1, 0.002));
+            Edge(new System.Windows.Rect(left, target.Bottom - 0.01, width, face.Bottom - target.Bottom + 0.01), new(0, 0.998, 1, 0.002));
         }
         // Drawn after the edge fills so the image covers their overlap.
         dc.DrawImage(image, target);
