@@ -198,16 +198,16 @@ internal sealed class VaultConsoleScene
 
     private void BuildGba(Model3D medium)
     {
-        bool sp = _profile.Key == "gg";
+        bool gameGear = _profile.Key == "gg";
         var shell = _profile.Key == "gba" ? VaultMeshes.Material("#62528E") : _dark;
         _hardware.Children.Add(VaultMeshes.Extrude(
-            VaultMeshes.Rounded(sp ? 4.6 : 4.1, sp ? 2.4 : 2.05, .44),
+            VaultMeshes.Rounded(gameGear ? 4.6 : 4.1, gameGear ? 2.4 : 2.05, .44),
             .58, shell, _black));
-        FrontScreen(0, .02, .32, sp ? 1.9 : 2.18, 1.47);
+        FrontScreen(0, .02, .32, gameGear ? 1.9 : 2.18, 1.47);
         Pad(-1.6, 0, .34, .16);
         Button(1.52, .04, .35, .15, _black);
         Button(1.82, .24, .35, .15, _black);
-        Box(0, sp ? 1.2 : 1.02, -.25, 1.7, .03, .2);
+        Box(0, gameGear ? 1.2 : 1.02, -.25, 1.7, .03, .2);
         AddMedium(medium, .55, 0, 180);
         Camera = new Point3D(4.0, 3.8, -8.0); LookAt = new Point3D(0, .35, 0);
     }
@@ -370,22 +370,22 @@ internal sealed class VaultConsoleScene
 
     private void BuildCartridgeConsole(Model3D medium)
     {
-        var profile = _profile.Console;
-        var shell = profile is VaultConsoleKind.Nes or VaultConsoleKind.Snes
+        var console = _profile.Console;
+        var shell = console is VaultConsoleKind.Nes or VaultConsoleKind.Snes
             ? _white : _black;
         Box(0, -.55, 0, 3.7, .77, 2.6, shell);
-        if (profile == VaultConsoleKind.Snes)
+        if (console == VaultConsoleKind.Snes)
         {
             Box(-1.23, -.12, .56, .6, .08, .5, VaultMeshes.Material("#8E7DB5"));
             Box(1.23, -.12, .56, .6, .08, .5, VaultMeshes.Material("#8E7DB5"));
         }
-        if (profile == VaultConsoleKind.N64)
+        if (console == VaultConsoleKind.N64)
             for (int i = 0; i < 4; i++) Button(-1.15 + i * .77, -.59, 1.32, .19, _dark);
 
-        double slotWidth = profile == VaultConsoleKind.Nes ? 1.65 : 2.0;
+        double slotWidth = console == VaultConsoleKind.Nes ? 1.65 : 2.0;
         // The NES takes the medium through the front well. Other cartridge consoles take it from
         // the top, unrotated.
-        if (profile == VaultConsoleKind.Nes)
+        if (console == VaultConsoleKind.Nes)
         {
             Box(0, -.55, 1.32, slotWidth, .17, .02);    // NES cartridge well, no door
             AddMedium(medium, .70, -90);
@@ -393,7 +393,7 @@ internal sealed class VaultConsoleScene
         else
         {
             Box(0, -.155, -.1, slotWidth, .025, .24, _dark);   // door track
-            AddMedium(medium, profile == VaultConsoleKind.Snes ? .78 : .74);
+            AddMedium(medium, console == VaultConsoleKind.Snes ? .78 : .74);
         }
         LookAt = new Point3D(0, .1, 0);
     }
