@@ -189,8 +189,8 @@ public sealed class XmbView : UserControl, IDirectionalNavigation
         var installed = new Category(Loc.T("Game"), "\uE7FC");
         var favorites = new Category(Loc.T("Favorites"), "\uE734");
         var library = new Category(Loc.T("Library"), "\uE8F1");
-        var ga = library.Items;
-        ga.Add(new Item(Loc.T("Open Library"), Loc.T("Search, sort and filter every game"), "\uE8F1", null,
+        var libraryItems = library.Items;
+        libraryItems.Add(new Item(Loc.T("Open Library"), Loc.T("Search, sort and filter every game"), "\uE8F1", null,
             () => _main?.SelectTab("library")));
         if (_home is not null)
         {
@@ -208,7 +208,7 @@ public sealed class XmbView : UserControl, IDirectionalNavigation
             }
             foreach (var game in _home.AllGames())
             {
-                ga.Add(GameItem(game));
+                libraryItems.Add(GameItem(game));
             }
         }
 
@@ -227,16 +227,16 @@ public sealed class XmbView : UserControl, IDirectionalNavigation
         }
 
         var app = new Category(Loc.T("Apps"), "\uE71D");
-        var ap = app.Items;
-        ap.Add(new Item(Loc.T("Open Apps"), Loc.T("Your game stores, your web browser and the apps you add"), "\uE71D", null,
+        var appItems = app.Items;
+        appItems.Add(new Item(Loc.T("Open Apps"), Loc.T("Your game stores, your web browser and the apps you add"), "\uE71D", null,
             () => _main?.SelectTab("apps")));
-        ap.Add(new Item(Loc.T("Add an app"), Loc.T("Add a program, a shortcut or a web address"), "\uE710", null,
+        appItems.Add(new Item(Loc.T("Add an app"), Loc.T("Add a program, a shortcut or a web address"), "\uE710", null,
             () => _main?.Apps.AddAppCommand.Execute(null)));
         if (_main is not null)
         {
             foreach (var tile in _main.Apps.Apps)
             {
-                ap.Add(new Item(tile.Name, tile.Description, tile.Glyph, null, () => tile.OpenCommand.Execute(null)));
+                appItems.Add(new Item(tile.Name, tile.Description, tile.Glyph, null, () => tile.OpenCommand.Execute(null)));
             }
         }
 
