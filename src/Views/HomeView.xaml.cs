@@ -294,11 +294,11 @@ namespace Melrizo.Views
                 tile.Visibility = show ? Visibility.Visible : Visibility.Hidden;
                 // Tiles that stay out of reach on both sides jump silently instead of animating
                 // off-screen.
-                int mms = wasShown | show ? ms : 0;
-                Motion.Animate(shift, TranslateTransform.XProperty, targetX, mms);
+                int tileMs = wasShown | show ? ms : 0;
+                Motion.Animate(shift, TranslateTransform.XProperty, targetX, tileMs);
                 Motion.Set(shift, TranslateTransform.YProperty, targetY);
-                Motion.Animate(scale, ScaleTransform.ScaleXProperty, targetScale, mms);
-                Motion.Animate(scale, ScaleTransform.ScaleYProperty, targetScale, mms);
+                Motion.Animate(scale, ScaleTransform.ScaleXProperty, targetScale, tileMs);
+                Motion.Animate(scale, ScaleTransform.ScaleYProperty, targetScale, tileMs);
             }
         }
 
