@@ -26,12 +26,12 @@ internal static class VaultArtwork
         foreach (var area in areas)
         {
             var placed = Fit(image, area);
-            var bounds = placed.Width * placed.Height;
+            var placedArea = placed.Width * placed.Height;
             // The strict comparison keeps the first of equally large fits and never picks a
             // zero-area fit. An empty list draws nothing.
-            if (bounds <= bestArea) continue;
+            if (placedArea <= bestArea) continue;
             best = placed;
-            bestArea = bounds;
+            bestArea = placedArea;
         }
         if (!best.IsEmpty) dc.DrawImage(image, best);
     }
