@@ -212,11 +212,11 @@ public partial class Ps5HomeView : UserControl
 
     private void PlaceCaption()
     {
-        double spacer = HomeRow.Res("Ps5TileSelected", 172);
+        double selectedWidth = HomeRow.Res("Ps5TileSelected", 172);
         double anchor = Math.Round(ActualWidth * AnchorFraction);
         // The current tile is panned to the anchor, so the caption starts 18 px past its selected
         // width: 138 + 172 + 18 = 328.
-        Canvas.SetLeft(CaptionText, anchor + spacer + 18);
+        Canvas.SetLeft(CaptionText, anchor + selectedWidth + 18);
         Canvas.SetTop(CaptionText, RowTop + HomeRow.Res("Ps5Tile", 110) + 12);
     }
 
