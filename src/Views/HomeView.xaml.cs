@@ -264,14 +264,13 @@ namespace Melrizo.Views
 
             _currentIndex = Math.Clamp(_currentIndex, 0, tiles.Count - 1);
             double mid = w / 2;
-            double selH = _selH;
             // Center vertically, but never above the top of the row.
-            double top = Math.Max(0, (RowHost.ActualHeight - selH) / 2);
+            double top = Math.Max(0, (RowHost.ActualHeight - _selH) / 2);
             double smallSlot = _selW * SmallScale;
             // Tiles farther than this from the center are hidden.
             double reach = mid + _selW + 2 * (smallSlot + TileGap);
 
-            var ms = (int)(animate ? Motion.Profile.FocusMs + 80 : 0);
+            var ms = animate ? Motion.Profile.FocusMs + 80 : 0;
             for (int i = 0; i < tiles.Count; i++) {
                 var tile = tiles[i];
                 var (scale, shift) = TransformsOf(tile);
@@ -295,11 +294,11 @@ namespace Melrizo.Views
                 tile.Visibility = show ? Visibility.Visible : Visibility.Hidden;
                 // Tiles that stay out of reach on both sides jump silently instead of animating
                 // off-screen.
-                int mms = wasShown | show ? ms : 0;
-                Motion.Animate(shift, TranslateTransform.XProperty, targetX, mms);
+                int tileMs = wasShown | show ? ms : 0;
+                Motion.Animate(shift, TranslateTransform.XProperty, targetX, tileMs);
                 Motion.Set(shift, TranslateTransform.YProperty, targetY);
-                Motion.Animate(scale, ScaleTransform.ScaleXProperty, targetScale, mms);
-                Motion.Animate(scale, ScaleTransform.ScaleYProperty, targetScale, mms);
+                Motion.Animate(scale, ScaleTransform.ScaleXProperty, targetScale, tileMs);
+                Motion.Animate(scale, ScaleTransform.ScaleYProperty, targetScale, tileMs);
             }
         }
 
