@@ -431,10 +431,10 @@ public partial class MainWindow : Window
         // and floored; other themes are only rounded, with no clamp.
         playStationCard = xbox ? Math.Floor(Math.Clamp(playStationCard * UiSizing.Covers, 90, 300))
             : Math.Round(playStationCard * UiSizing.Covers);
-        var xboxTall = xbox && !(_vm?.Settings.XboxTallCovers ?? false);
+        var xboxSquare = xbox && !(_vm?.Settings.XboxTallCovers ?? false);
         // Square cards come from Xbox Ally with XboxTallCovers off, or from Nebula or Hybrid.
         // Every other case is 1.5 times as tall as wide, unrounded, so 135 gives 202.5.
-        var square = xboxTall || UiThemes.Current is "Nebula" or "Hybrid";
+        var square = xboxSquare || UiThemes.Current is "Nebula" or "Hybrid";
         var cardHeight = square
             ? playStationCard
             : playStationCard * 1.5;
