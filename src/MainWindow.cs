@@ -425,19 +425,19 @@ public partial class MainWindow : Window
         // - 230) / 3) = 163, and (1280 - 210) / 7.92 ≈ 135.1. The smaller is 135.1, which clamps
         // to 110..240 and floors to 135. Other themes step by width: under 900 gives 150, under
         // 1500 gives 180, otherwise 210.
-        var playStationCard = xbox ? Math.Floor(Math.Clamp(Math.Min((width - 210) / 7.92, heightFit), 110, 240))
+        var cardWidth = xbox ? Math.Floor(Math.Clamp(Math.Min((width - 210) / 7.92, heightFit), 110, 240))
             : width < 900 ? 150 : width < 1500 ? 180 : 210;
         // The covers setting multiplies the size. On Xbox Ally the result is clamped to 90..300
         // and floored; other themes are only rounded, with no clamp.
-        playStationCard = xbox ? Math.Floor(Math.Clamp(playStationCard * UiSizing.Covers, 90, 300))
-            : Math.Round(playStationCard * UiSizing.Covers);
+        cardWidth = xbox ? Math.Floor(Math.Clamp(cardWidth * UiSizing.Covers, 90, 300))
+            : Math.Round(cardWidth * UiSizing.Covers);
         var xboxSquare = xbox && !(_vm?.Settings.XboxTallCovers ?? false);
         // Square cards come from Xbox Ally with XboxTallCovers off, or from Nebula or Hybrid.
         // Every other case is 1.5 times as tall as wide, unrounded, so 135 gives 202.5.
         var square = xboxSquare || UiThemes.Current is "Nebula" or "Hybrid";
         var cardHeight = square
-            ? playStationCard
-            : playStationCard * 1.5;
+            ? cardWidth
+            : cardWidth * 1.5;
         // The library tiles use the same base size, without the covers setting.
         var libraryCard = xbox ? Math.Floor(Math.Clamp(Math.Min((width - 210) / 7.92, heightFit), 110, 240))
             : width < 900 ? 150 : width < 1500 ? 180 : 210;
@@ -451,26 +451,26 @@ public partial class MainWindow : Window
         SetLib("LibCardWidth", libraryCard);
         SetLib("LibCardHeight", square ? libraryCard : libraryCard * 1.5);
         SetLib("LibPortraitCardHeight", Math.Round(libraryCard * 1.5));
-        // Every key below derives from playStationCard, which equals CardWidth. When CardWidth and
+        // Every key below derives from cardWidth, which equals CardWidth. When CardWidth and
         // CardHeight are unchanged, the rest is too. force is for theme, sizing and cover-shape
         // changes.
         if (!force
-            && resources["CardWidth"] is double currentWidth && currentWidth == playStationCard
+            && resources["CardWidth"] is double currentWidth && currentWidth == cardWidth
             && resources["CardHeight"] is double currentHeight && currentHeight == cardHeight) return;
         var next = resources;
-        next["CardWidth"] = playStationCard;
+        next["CardWidth"] = cardWidth;
         next["CardHeight"] = cardHeight;
         // Math.Round rounds halves to even, so a card of 135 gives round(202.5) = 202. The same
         // card gives WideTileWidth 286, XboxBigTile 259, XboxTopRowHeight 275 and XboxRowHeight
         // 144.
-        next["PortraitCardHeight"] = Math.Round(playStationCard * 1.5);
-        next["WideTileWidth"] = playStationCard * 2 + 16;
-        next["XboxBigTile"] = Math.Round(playStationCard * 1.92);
+        next["PortraitCardHeight"] = Math.Round(cardWidth * 1.5);
+        next["WideTileWidth"] = cardWidth * 2 + 16;
+        next["XboxBigTile"] = Math.Round(cardWidth * 1.92);
         // The hero row uses the big tile's full height.
-        next["XboxTopRowHeight"] = Math.Round(playStationCard * 1.92) + 16;
-        next["XboxWideTile"] = playStationCard * 2 + 16;
-        next["XboxRowHeight"] = Math.Round(playStationCard * 1.07);
-        UpdateCoverDecodeWidth(playStationCard);
+        next["XboxTopRowHeight"] = Math.Round(cardWidth * 1.92) + 16;
+        next["XboxWideTile"] = cardWidth * 2 + 16;
+        next["XboxRowHeight"] = Math.Round(cardWidth * 1.07);
+        UpdateCoverDecodeWidth(cardWidth);
     }
 
     /// <summary>Decode size of the on-screen covers: sharper than the 320 default once the
