@@ -457,19 +457,18 @@ public partial class MainWindow : Window
         if (!force
             && resources["CardWidth"] is double currentWidth && currentWidth == cardWidth
             && resources["CardHeight"] is double currentHeight && currentHeight == cardHeight) return;
-        var next = resources;
-        next["CardWidth"] = cardWidth;
-        next["CardHeight"] = cardHeight;
+        resources["CardWidth"] = cardWidth;
+        resources["CardHeight"] = cardHeight;
         // Math.Round rounds halves to even, so a card of 135 gives round(202.5) = 202. The same
         // card gives WideTileWidth 286, XboxBigTile 259, XboxTopRowHeight 275 and XboxRowHeight
         // 144.
-        next["PortraitCardHeight"] = Math.Round(cardWidth * 1.5);
-        next["WideTileWidth"] = cardWidth * 2 + 16;
-        next["XboxBigTile"] = Math.Round(cardWidth * 1.92);
+        resources["PortraitCardHeight"] = Math.Round(cardWidth * 1.5);
+        resources["WideTileWidth"] = cardWidth * 2 + 16;
+        resources["XboxBigTile"] = Math.Round(cardWidth * 1.92);
         // The hero row uses the big tile's full height.
-        next["XboxTopRowHeight"] = Math.Round(cardWidth * 1.92) + 16;
-        next["XboxWideTile"] = cardWidth * 2 + 16;
-        next["XboxRowHeight"] = Math.Round(cardWidth * 1.07);
+        resources["XboxTopRowHeight"] = Math.Round(cardWidth * 1.92) + 16;
+        resources["XboxWideTile"] = cardWidth * 2 + 16;
+        resources["XboxRowHeight"] = Math.Round(cardWidth * 1.07);
         UpdateCoverDecodeWidth(cardWidth);
     }
 
