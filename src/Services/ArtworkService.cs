@@ -985,19 +985,19 @@ public sealed class ArtworkService(AppSettings settings)
                         }
                     }
                 }
-                var names_ = names.ToArray();
-                if (names_.Length > 0)
+                var fresh = names.ToArray();
+                if (fresh.Length > 0)
                 {
                     Directory.CreateDirectory(LibretroFolder);
                     // The list is written to a temporary file and then moved over the old one, so
                     // an interrupted write leaves the previous file in place.
                     var temp = cachePath + ".tmp";
-                    await File.WriteAllLinesAsync(temp, names_, ct);
+                    await File.WriteAllLinesAsync(temp, fresh, ct);
                     File.Move(temp, cachePath, overwrite: true);
                 }
                 // An empty fresh list is neither written to disk nor allowed to replace a stale
                 // one.
-                return LibretroIndexes[repository] = names_.Length == 0 ? cached ?? names_ : names_;
+                return LibretroIndexes[repository] = fresh.Length == 0 ? cached ?? fresh : fresh;
             }
             catch (Exception exception) when (exception is
                 HttpRequestException or JsonException or IOException or UnauthorizedAccessException or InvalidDataException ||
