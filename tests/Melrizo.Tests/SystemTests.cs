@@ -19,7 +19,7 @@ public class SystemTests
         $$"""{"version": "{{version}}", "notes": " Faster rows. ", "url": "{{url}}", "sha256": "{{sha256}}"}""";
 
     [Fact]
-    public void Job42_the_feed_offers_only_a_newer_version()
+    public void The_feed_offers_only_a_newer_version()
     {
         var sha = new string('a', 64);
         var info = Feed(FeedJson("v0.30", "https://downloads.example/Melrizo-0.30.0-setup.exe", sha.ToUpperInvariant()));
@@ -96,7 +96,7 @@ public class SystemTests
     }
 
     [Fact]
-    public void Job41_start_with_Windows_is_on_only_for_an_entry_that_starts_this_exe()
+    public void Start_with_Windows_is_on_only_for_an_entry_that_starts_this_exe()
     {
         const string exe = @"C:\Program Files\Melrizo\Melrizo.exe";
         Assert.True(StartupRegistration.PointsTo($"\"{exe}\"", exe));
@@ -106,7 +106,7 @@ public class SystemTests
     }
 
     [Fact]
-    public void Job33_battery_and_network_status_read_what_Windows_reports()
+    public void Battery_and_network_status_read_what_Windows_reports()
     {
         var desktop = PowerInfo.From(acLine: 1, batteryFlag: 128, percent: 255);
         Assert.False(desktop.HasBattery);
@@ -126,7 +126,7 @@ public class SystemTests
     }
 
     [Fact]
-    public void Job34_the_device_page_is_for_the_ROG_Xbox_Ally_X_only()
+    public void The_device_page_is_for_the_ROG_Xbox_Ally_X_only()
     {
         Assert.True(DeviceProfile.MatchesRogXboxAllyX("ASUSTeK COMPUTER INC.", "ROG Xbox Ally X RC73XA", "ROG Ally", ""));
         Assert.True(DeviceProfile.MatchesRogXboxAllyX("ASUS", "Xbox Ally X", "", "AMD Ryzen Z2 Extreme"));
@@ -136,7 +136,7 @@ public class SystemTests
     }
 
     [Fact]
-    public void Job35_the_pad_glyphs_follow_the_pad_maker()
+    public void The_pad_glyphs_follow_the_pad_maker()
     {
         const int microsoft = 0x045E, asus = 0x0B05;
         Assert.Equal(ControllerFamily.PlayStation, ControllerDetector.FamilyOf([asus, ControllerDetector.Sony]));
